@@ -3,7 +3,7 @@ using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core;
 using Microsoft.Dss.Core.Attributes;
 using Microsoft.Dss.ServiceModel.Dssp;
-using DRAVEVIO.Robotics.ACPM.Proxy;
+using DRAVEVIO.Robotics.ACPM;
 
 // Controller namespace
 namespace ControllerTest

@@ -13,10 +13,9 @@ using System.ComponentModel;
 using Microsoft.Dss.Core.DsspHttp;
 using Microsoft.Dss.Core.Attributes;
 using DRAVEVIO.Robotics.ACPM;
-using Dss.Transforms.TransformTallaDor;
 using System.Threading;
-using Robotics.QuariLia.Proxy;
-using Proxy = DRAVEVIO.Robotics.ACPM.Proxy;
+using Robotics.QuariLia;
+using Proxy = DRAVEVIO.Robotics.ACPM;
 #endregion
 
 namespace ControllerTest
@@ -41,7 +40,7 @@ namespace ControllerTest
         private string _moduleName = "MainModule";
 
         // Variables related to JointStream
-        [Partner("JointStream", CreationPolicy = PartnerCreationPolicy.CreateAlways, Contract = Robotics.QuariLia.Proxy.Contract.Identifier)]
+        [Partner("JointStream", CreationPolicy = PartnerCreationPolicy.CreateAlways, Contract = Robotics.QuariLia.Contract.Identifier)]
         private QuariLiaOperations _jointStream = new QuariLiaOperations();
         private Port<JointValuesEvent> _jointStreamNotify = new Port<JointValuesEvent>();
 
@@ -297,9 +296,8 @@ namespace ControllerTest
         [Description("Get state succeeded.")]
         private void GetStateSucceeded(Proxy.ControllerState response)
         {
-            // Converts the proxy state into the ACPM ControllerState type. LoadProgram and
-            // TraceControllerState use the converted copy.
-            _controllerState = (DRAVEVIO.Robotics.ACPM.ControllerState)Transforms.DRAVEVIO_Robotics_ACPM_Proxy_ControllerState_TO_DRAVEVIO_Robotics_ACPM_ControllerState(response);
+            // LoadProgram and TraceControllerState use this state.
+            _controllerState = response;
             TraceControllerState(_controllerState);
         }
         #endregion

@@ -66,5 +66,23 @@ namespace DRAVEVIO.Robotics.ACPM {
             this.Post(op);
             return op.ResponsePort;
         }
+        
+        public virtual PortSet<SubscribeResponseType, Fault> SubscribeRapidData(RapidDataSubscriptionRequest body, IPort notificationPort)
+        {
+            SubscribeRapidData op = new SubscribeRapidData();
+            op.Body = body ?? new RapidDataSubscriptionRequest();
+            op.NotificationPort = notificationPort;
+            this.Post(op);
+            return op.ResponsePort;
+        }
+        
+        public virtual PortSet<SubscribeResponseType, Fault> SubscribeDigitalSignal(DigitalSignalSubscriptionRequest body, IPort notificationPort)
+        {
+            SubscribeDigitalSignal op = new SubscribeDigitalSignal();
+            op.Body = body ?? new DigitalSignalSubscriptionRequest();
+            op.NotificationPort = notificationPort;
+            this.Post(op);
+            return op.ResponsePort;
+        }
     }
 }

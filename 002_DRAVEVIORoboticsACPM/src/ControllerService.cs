@@ -19,7 +19,7 @@ namespace DRAVEVIO.Robotics.ACPM
 
     [DisplayName("DRAVEVIO Controller")]
     [Description("DRAVEVIO Controller Connectivity Service - Enables communication with an DRAVEVIO robot controller system.")]
-    [Contract("http://schemas.acpm.example/robotics/acpm/controller.html")]
+    [Contract(Contract.Identifier)]
     public class ControllerService : DsspServiceBase
     {
         private NetworkScanner _scanner = new NetworkScanner();

@@ -4,7 +4,6 @@ using Microsoft.Ccr.Core;
 using Microsoft.Dss.ServiceModel.Dssp;
 using Microsoft.Dss.ServiceModel.DsspServiceBase;
 using W3C.Soap;
-using Microsoft.Dss.Base;
 using Microsoft.Dss.Core.DsspHttp;
 using submgr = Microsoft.Dss.Services.SubscriptionManager;
 

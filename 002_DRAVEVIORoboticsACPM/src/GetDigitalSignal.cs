@@ -11,5 +11,18 @@ namespace DRAVEVIO.Robotics.ACPM
 	[Description("Receive the value of a digital signal.")]
 	public class GetDigitalSignal : Get<DigitalSignalNameRef, PortSet<DigitalSignalValue, Fault>>
 	{
+		public GetDigitalSignal()
+		{
+		}
+
+		public GetDigitalSignal(DigitalSignalNameRef body)
+			: base(body)
+		{
+		}
+
+		public GetDigitalSignal(DigitalSignalNameRef body, PortSet<DigitalSignalValue, Fault> responsePort)
+			: base(body, responsePort)
+		{
+		}
 	}
 }

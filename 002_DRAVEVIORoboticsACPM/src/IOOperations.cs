@@ -6,7 +6,6 @@ using W3C.Soap;
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core.Attributes;
 using Microsoft.Dss.Core.DsspHttp;
-using Microsoft.Dss.Core.Transactions;
 using Microsoft.Dss.ServiceModel.Dssp;
 
 namespace DRAVEVIO.Robotics.ACPM

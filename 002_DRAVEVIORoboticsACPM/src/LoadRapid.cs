@@ -8,7 +8,6 @@ using DRAVEVIO.Robotics.Controllers;
 
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core.DsspHttp;
-using Microsoft.Dss.Core.Transactions;
 using Microsoft.Dss.ServiceModel.Dssp;
 using W3C.Soap;
 using Fault = W3C.Soap.Fault;
@@ -22,6 +21,19 @@ namespace DRAVEVIO.Robotics.ACPM
     [Description("Load a RAPID module or program by name to the DRAVEVIO robot controller system.")]
     public class LoadRapid : Update<RapidNameRef, PortSet<DefaultUpdateResponseType, Fault>>
     {
+        public LoadRapid()
+        {
+        }
+
+        public LoadRapid(RapidNameRef body)
+            : base(body)
+        {
+        }
+
+        public LoadRapid(RapidNameRef body, PortSet<DefaultUpdateResponseType, Fault> responsePort)
+            : base(body, responsePort)
+        {
+        }
     }
 
     /// <summary>
@@ -31,6 +43,19 @@ namespace DRAVEVIO.Robotics.ACPM
     [Description("Start or stop the RAPID task in the DRAVEVIO robot controller system.")]
     public class StartStopRapidTask : Update<StartStopRequest, PortSet<DefaultUpdateResponseType, Fault>>
     {
+        public StartStopRapidTask()
+        {
+        }
+
+        public StartStopRapidTask(StartStopRequest body)
+            : base(body)
+        {
+        }
+
+        public StartStopRapidTask(StartStopRequest body, PortSet<DefaultUpdateResponseType, Fault> responsePort)
+            : base(body, responsePort)
+        {
+        }
     }
 
     /// <summary>

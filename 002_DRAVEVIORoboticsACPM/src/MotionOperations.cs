@@ -5,7 +5,6 @@ using System.ComponentModel;
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core.Attributes;
 using Microsoft.Dss.Core.DsspHttp;
-using Microsoft.Dss.Core.Transactions;
 using Microsoft.Dss.ServiceModel.Dssp;
 using W3C.Soap;
 

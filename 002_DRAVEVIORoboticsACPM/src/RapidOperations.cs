@@ -26,6 +26,19 @@ namespace DRAVEVIO.Robotics.ACPM
     [Description("Receive the value of a RAPID variable in a RAPID module.")]
     public class GetRapidData : Get<RapidDataNameRef, PortSet<RapidDataValue, Fault>>
     {
+        public GetRapidData()
+        {
+        }
+
+        public GetRapidData(RapidDataNameRef body)
+            : base(body)
+        {
+        }
+
+        public GetRapidData(RapidDataNameRef body, PortSet<RapidDataValue, Fault> responsePort)
+            : base(body, responsePort)
+        {
+        }
     }
 
     /// <summary>
@@ -34,6 +47,19 @@ namespace DRAVEVIO.Robotics.ACPM
     [Description("Receive the names of RAPID variables in a RAPID module.")]
     public class ListRapidData : Get<RapidModuleNameRef, PortSet<RapidList, Fault>>
     {
+        public ListRapidData()
+        {
+        }
+
+        public ListRapidData(RapidModuleNameRef body)
+            : base(body)
+        {
+        }
+
+        public ListRapidData(RapidModuleNameRef body, PortSet<RapidList, Fault> responsePort)
+            : base(body, responsePort)
+        {
+        }
     }
 
     /// <summary>
@@ -42,6 +68,19 @@ namespace DRAVEVIO.Robotics.ACPM
     [Description("Assign a value to a RAPID variable in a module.")]
     public class SetRapidData : Update<RapidDataValue, PortSet<DefaultUpdateResponseType, Fault>>
     {
+        public SetRapidData()
+        {
+        }
+
+        public SetRapidData(RapidDataValue body)
+            : base(body)
+        {
+        }
+
+        public SetRapidData(RapidDataValue body, PortSet<DefaultUpdateResponseType, Fault> responsePort)
+            : base(body, responsePort)
+        {
+        }
     }
 
     /// <summary>

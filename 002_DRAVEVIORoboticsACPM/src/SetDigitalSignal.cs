@@ -11,5 +11,18 @@ namespace DRAVEVIO.Robotics.ACPM
 	[Description("Assign value to a digital signal.")]
 	public class SetDigitalSignal : Update<DigitalSignalValue, PortSet<DefaultUpdateResponseType, Fault>>
 	{
+		public SetDigitalSignal()
+		{
+		}
+
+		public SetDigitalSignal(DigitalSignalValue body)
+			: base(body)
+		{
+		}
+
+		public SetDigitalSignal(DigitalSignalValue body, PortSet<DefaultUpdateResponseType, Fault> responsePort)
+			: base(body, responsePort)
+		{
+		}
 	}
 }

@@ -1,6 +1,5 @@
 using Microsoft.Dss.Core.Attributes;
 using Microsoft.Dss.ServiceModel.Dssp;
-using W3Cxml = W3C.Xml;
 using W3CSoap = W3C.Soap;
 using system = System;
 

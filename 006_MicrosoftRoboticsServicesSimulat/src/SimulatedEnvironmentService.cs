@@ -6,7 +6,6 @@ using Microsoft.Dss.ServiceModel.Dssp;
 using Microsoft.Dss.ServiceModel.DsspServiceBase;
 using Microsoft.Robotics.PhysicalModel;
 using Microsoft.Robotics.PhysicalModel.Proxy;
-using Microsoft.Robotics.Services.Simulation.SimulatedEnvironment.Proxy;
 using Microsoft.Robotics.Simulation;
 using Microsoft.Robotics.Simulation.Engine;
 using engineproxy = Microsoft.Robotics.Simulation.Engine.Proxy;

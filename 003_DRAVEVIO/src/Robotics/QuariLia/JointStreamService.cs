@@ -64,6 +64,14 @@ namespace Robotics.QuariLia
     [ServicePort]
     public class QuariLiaOperations : PortSet<DsspDefaultLookup, DsspDefaultDrop, Get, Replace, Subscribe, Connect, JointValuesEvent>
     {
+        public virtual PortSet<SubscribeResponseType, Fault> Subscribe(IPort notificationPort)
+        {
+            Subscribe op = new Subscribe();
+            op.Body = new SubscribeRequestType();
+            op.NotificationPort = notificationPort;
+            this.Post(op);
+            return op.ResponsePort;
+        }
     }
 
     /// <summary>
@@ -133,6 +141,8 @@ namespace Robotics.QuariLia
         protected override void Start()
         {
             _JointStream = new JointStream();
+            // One handler for all subscribers: the subscription manager sends each change to each.
+            _JointStream.JointValuesChanged += new JointValuesChangedEventHandler(JointValuesChangedHandler);
             // Only Drop is wired here; the other handlers are bound through their ServiceHandler
             // attributes by base.Start.
             base.Activate(Arbiter.Interleave(
@@ -211,9 +221,6 @@ namespace Robotics.QuariLia
         [ServiceHandler(ServiceHandlerBehavior.Exclusive)]
         public IEnumerator<ITask> SubscribeHandler(Subscribe subscribe)
         {
-            // Each Subscribe adds another handler, so after two subscriptions every change is sent
-            // twice.
-            _JointStream.JointValuesChanged += new JointValuesChangedEventHandler(JointValuesChangedHandler);
             SubscribeRequestType request = subscribe.Body;
             LogInfo("Subscribe request from: " + request.Subscriber);
             yield return 

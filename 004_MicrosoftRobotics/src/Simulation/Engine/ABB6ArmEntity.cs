@@ -13,7 +13,6 @@ using Microsoft.Dss.Core.Attributes;
 using Microsoft.Ccr.Core;
 using Simengine = Microsoft.Robotics.Simulation.Engine;
 using submgr = Microsoft.Dss.Services.SubscriptionManager;
-using drive = Microsoft.Robotics.Services.Drive;
 using xna = Microsoft.Xna.Framework;
 using W3C.Soap;
 

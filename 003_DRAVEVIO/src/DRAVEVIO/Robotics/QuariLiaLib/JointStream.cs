@@ -5,7 +5,6 @@ using System.Collections.Generic;
 
 using DRAVEVIO.Robotics.Controllers.Discovery;
 using DRAVEVIO.Robotics.Controllers;
-using DRAVEVIO.Robotics.Controllers.EventLogDomain;
 using DRAVEVIO.Robotics.RobAPI.Interop.RobControllerLib;
 using DRAVEVIO.Robotics.RobAPI.Interop.RobInfoStreamLib;
 using DRAVEVIO.Robotics.RobAPI.Interop.RobClientLib;
@@ -16,7 +15,7 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
     /// <summary>
     /// JointStream class - enabling reading of joint values from a robot controller
     /// </summary>
-    public class JointStream {
+    public class InfoStreamHelperJointStream {
 
         private RobHelperFactory factory;
         private string _iFactoryUrl;
@@ -200,7 +199,7 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
         // private channel variables
         private int _positions;
 
-    } // class JointStream
+    } // class InfoStreamHelperJointStream
 
     /// <summary>
     /// Struct for holding a tupple

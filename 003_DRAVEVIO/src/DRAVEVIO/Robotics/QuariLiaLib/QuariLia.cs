@@ -15,9 +15,6 @@ using Controller = DRAVEVIO.Robotics.RobAPI.Interop.RobControllerLib;
 
 namespace DRAVEVIO.Robotics.QuariLiaLib
 {
-    // declaring new delegate types to wrap the user delegate
-    public delegate void JointValuesChangedEventHandler(object target, JointData[] data);
-
     /// <summary>
     /// Wraps one RobAPI info stream for a single mechanical unit; call Init once, then Disconnect
     /// to stop the stream and free the pinned interface id.

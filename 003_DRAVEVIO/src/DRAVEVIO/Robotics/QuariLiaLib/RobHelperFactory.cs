@@ -71,6 +71,14 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
                     {
                         return typeof(RobAPI.Interop.RobClientLib.RobClient).GUID;
                     }
+                case RobAPIHelperType.RobController:
+                    {
+                        return typeof(RobAPI.Interop.RobControllerLib.RobController).GUID;
+                    }
+                case RobAPIHelperType.RobClient:
+                    {
+                        return typeof(RobAPI.Interop.RobClientLib.RobClient).GUID;
+                    }
                 default: 
                     {   
                         // Unknown helper types fall through here; Guid parsing of "0" throws

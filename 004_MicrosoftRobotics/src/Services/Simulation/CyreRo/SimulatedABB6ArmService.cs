@@ -9,10 +9,10 @@ using Microsoft.Dss.Core.DsspHttp;
 using Microsoft.Dss.ServiceModel.Dssp;
 using Microsoft.Dss.ServiceModel.DsspServiceBase;
 using W3C.Soap;
-using QuariLia = Robotics.QuariLia.Proxy;
+using QuariLia = Robotics.QuariLia;
 
 
-using SimulatedEnvironment = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment.Proxy;
+using SimulatedEnvironment = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment;
 
 using Microsoft.Robotics.Simulation;
 using Microsoft.Robotics.Simulation.Engine;

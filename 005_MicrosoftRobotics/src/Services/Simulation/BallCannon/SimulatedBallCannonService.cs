@@ -3,7 +3,7 @@ using Microsoft.Dss.Core.Attributes;
 using Microsoft.Dss.ServiceModel.Dssp;
 using Microsoft.Dss.ServiceModel.DsspServiceBase;
 using Microsoft.Robotics.PhysicalModel;
-using Microsoft.Robotics.Services.Simulation.SimulatedEnvironment.Proxy;
+using Microsoft.Robotics.Services.Simulation.SimulatedEnvironment;
 using Microsoft.Robotics.Simulation;
 using Microsoft.Robotics.Simulation.Engine;
 using System;
@@ -32,7 +32,7 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
         /// <summary>
         /// Simulated environment partner.
         /// </summary>
-        [Partner("SimEnv", Contract = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment.Proxy.Contract.Identifier, CreationPolicy=PartnerCreationPolicy.CreateAlways)]
+        [Partner("SimEnv", Contract = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment.Contract.Identifier, CreationPolicy=PartnerCreationPolicy.CreateAlways)]
         SimulatedEnvironmentOperations _simEnv = new SimulatedEnvironmentOperations();
 
         /// <summary>

@@ -6,11 +6,11 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
     using System.Xml.Serialization;
     using Microsoft.Ccr.Core;
     using Microsoft.Dss.Core;
-    using Microsoft.Dss.Core.Transforms;
     using Microsoft.Dss.Core.DsspHttp;
     using Microsoft.Dss.Core.Attributes;
     using Microsoft.Dss.ServiceModel.Dssp;
     using Microsoft.Xna.Framework;
+    using Color = Microsoft.Robotics.Services.Simulation.SimulatedFence.Color;
 
 	/// <summary>
 	/// The state of simulated ball cannon.

@@ -13,12 +13,11 @@ using submgr = Microsoft.Dss.Services.SubscriptionManager;
 using Microsoft.Robotics.PhysicalModel;
 using Microsoft.Robotics.Simulation.Engine;
 using Microsoft.Robotics.Simulation.Physics;
-using simenv = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment.Proxy;
+using simenv = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment;
 
 using W3C.Soap;
 
 // Type alias for dss engine entity create in the fence class
-using Entity = Microsoft.Robotics.Simulation.Entity;
 
 /// <summary>
 /// Simulated Fence service
@@ -196,7 +195,7 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedFence
         /// Target of simulation Environment service we will want to communicate with
         /// </summary>
         [Partner("SimEnv",
-            Contract = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment.Proxy.Contract.Identifier,
+            Contract = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment.Contract.Identifier,
             CreationPolicy = PartnerCreationPolicy.CreateAlways)]
         private simenv.SimulatedEnvironmentOperations _simEnv = new simenv.SimulatedEnvironmentOperations();
 
@@ -276,8 +275,8 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedFence
                 Activate(Arbiter.Interleave(
                     new TeardownReceiverGroup
                     (
-                        Arbiter.Receive(false, _notificationTarget, InsertEntityNotificationHandlerFirstTime),
-                        Arbiter.Receive(false, _mainPort, DefaultDropHandler)
+                        Arbiter.Receive<InsertSimulationEntity>(false, _notificationTarget, InsertEntityNotificationHandlerFirstTime),
+                        Arbiter.Receive<DsspDefaultDrop>(false, _mainPort, DefaultDropHandler)
                         ),
                     new ExclusiveReceiverGroup(),
                     new ConcurrentReceiverGroup()
@@ -304,8 +303,8 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedFence
                                                            new TeardownReceiverGroup(),
                                                            new ExclusiveReceiverGroup
                                                            (
-                                                              Arbiter.Receive(true, _notificationTarget, InsertEntityNotificationHandler),
-                                                              Arbiter.Receive(true, _notificationTarget, DeleteEntityNotificationHandler)
+                                                              Arbiter.Receive<InsertSimulationEntity>(true, _notificationTarget, InsertEntityNotificationHandler),
+                                                              Arbiter.Receive<DeleteSimulationEntity>(true, _notificationTarget, DeleteEntityNotificationHandler)
                                                               ),
                                                            new ConcurrentReceiverGroup()
                                                            ));

@@ -1,0 +1,1 @@
+namespace X3 { class Y {} }

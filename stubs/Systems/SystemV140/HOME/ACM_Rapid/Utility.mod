@@ -1,0 +1,3 @@
+MODULE Utility
+    CONST num Speed := 100;
+ENDMODULE

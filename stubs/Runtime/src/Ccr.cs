@@ -633,7 +633,7 @@ namespace Microsoft.Ccr.Core
 
         private static void Wait(ITask task, object owner)
         {
-            ReceiverTask receiver = (ReceiverTask)task;
+            ReceiverTask receiver = task is IPortSet ? new Choice((IPortSet)task) : (ReceiverTask)task;
             Func<IEnumerator<ITask>> fired = null;
             using (ManualResetEventSlim signal = new ManualResetEventSlim())
             {

@@ -4,7 +4,8 @@ namespace Microsoft.Ccr.Core
 {
     using System;
 
-    public abstract class PortSet : IPortSet
+    /// <summary>Yielded by an iterator, a port set waits for an item and leaves it there.</summary>
+    public abstract class PortSet : IPortSet, ITask
     {
         private readonly IPort[] _ports;
 
@@ -103,11 +104,6 @@ namespace Microsoft.Ccr.Core
         public static implicit operator T1(PortSet<T0, T1> portSet)
         {
             return portSet.P1.Test();
-        }
-
-        public static implicit operator Choice(PortSet<T0, T1> portSet)
-        {
-            return new Choice((IPortSet)portSet);
         }
     }
 

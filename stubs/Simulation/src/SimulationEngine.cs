@@ -232,7 +232,7 @@ namespace Microsoft.Robotics.Simulation.Engine
             lock (_lock)
             {
                 entity = _entities.Find(delegate(VisualEntity e) { return ReferenceEquals(e, delete.Body); });
-                if (entity == null && delete.Body != null)
+                if (entity == null && delete.Body != null && delete.Body.State.Name != null)
                     entity = _entities.Find(delegate(VisualEntity e) { return e.State.Name == delete.Body.State.Name; });
                 if (entity == null)
                 {
@@ -245,7 +245,11 @@ namespace Microsoft.Robotics.Simulation.Engine
                 _entities.Remove(entity);
                 List<VisualEntity> removed = Tree(new VisualEntity[] { entity });
                 foreach (VisualEntity e in removed)
+                {
                     e.IsInitialized = false;
+                    _failing.Remove(e);
+                }
+
                 _physicsEngine.DeleteEntities(removed);
                 subscribers = SubscribersOf(entity);
             }

@@ -193,7 +193,7 @@ namespace Robotics.QuariLia
             _state.MechanicalUnit = mech;
 
             // Throws InvalidOperationException when no matching virtual controller is found, so
-            // Connect then gets no reply.
+            // Connect then replies a Fault.
             _JointStream.Init(FindSystemID(), mech);
           
             bind.ResponsePort.Post(DefaultUpdateResponseType.Instance);

@@ -24,6 +24,173 @@ using Microsoft.Robotics.PhysicalModel;
 namespace Microsoft.Robotics.Simulation.Engine
 {
     /// <summary>
+    /// Robot models, in the row order of Robot.Configurations.
+    /// </summary>
+    [DataContract]
+    [Description("The robot model.")]
+    public enum RobotModel
+    {
+        /// <summary>
+        /// IRB 140 M2000
+        /// </summary>
+        IRB140,
+        /// <summary>
+        /// IRB 6620
+        /// </summary>
+        IRB6620,
+        /// <summary>
+        /// IRB 120
+        /// </summary>
+        IRB120
+    }
+
+    /// <summary>
+    /// The axis a link turns about.
+    /// </summary>
+    [DataContract]
+    [Description("The rotation axis of a link.")]
+    public enum RotationAxis
+    {
+        /// <summary>
+        /// X axis
+        /// </summary>
+        XAxis,
+        /// <summary>
+        /// Y axis
+        /// </summary>
+        YAxis,
+        /// <summary>
+        /// Z axis
+        /// </summary>
+        ZAxis
+    }
+
+    /// <summary>
+    /// Six axis arm built from the model's row of Robot.Configurations: one mesh entity per link
+    /// (base, J1 to J6) and six joints, joint n joining link n-1 to link n at link n's position.
+    /// Name and insertion are left to the caller; the service names it "ABB6Arm: {guid}".
+    /// </summary>
+    [DataContract]
+    [Description("The ABB six axis arm entity.")]
+    public class ABB6ArmEntity : VisualEntity
+    {
+        /// <summary>
+        /// Per link, base first: its configuration, and in Rotation the unit vector of the axis
+        /// its RotAxis names.
+        /// </summary>
+        LinkParameter[] _parameters = new LinkParameter[7];
+        MeshEntity[] _links = new MeshEntity[7];
+        PhysicsJoint[] _joints = new PhysicsJoint[6];
+
+        bool _firstUpdate = true;
+
+        /// <summary>
+        /// Creates the arm at a position.
+        /// </summary>
+        /// <param name="position">position of the base</param>
+        /// <param name="model">the robot model</param>
+        /// <param name="simulateCable">hangs a cable between links 3 and 6 (IRB6620 only)</param>
+        public ABB6ArmEntity(Vector3 position, RobotModel model, bool simulateCable)
+        {
+            this.State.Pose.Position = position;
+
+            // Link transforms are absolute zero-pose positions, so each link sits at the arm's
+            // position plus its transform, and the mesh is shifted back by the same transform.
+            for (int i = 0; i < _links.Length; i++)
+            {
+                LinkConfiguration config = Robot.Configurations[(int)model, i];
+                _parameters[i].Config = config;
+                _parameters[i].Rotation = new Vector3(
+                    config.RotAxis == RotationAxis.XAxis ? 1f : 0f,
+                    config.RotAxis == RotationAxis.YAxis ? 1f : 0f,
+                    config.RotAxis == RotationAxis.ZAxis ? 1f : 0f);
+
+                _links[i] = new MeshEntity(new Pose(config.Transform), position + config.Transform, config.FileName);
+                // The GUID suffix keeps link names unique when more than one arm exists.
+                _links[i].State.Name = Path.GetFileNameWithoutExtension(config.FileName) + ": " + Guid.NewGuid().ToString("B");
+                InsertEntity(_links[i]);
+            }
+
+            // Twist is free about the link's axis with a stiff position drive, as the cable's
+            // joints have; swing stays locked (the default), so each joint only turns about its
+            // axis. The identity target is the zero pose.
+            JointAngularProperties jointProps = new JointAngularProperties();
+            jointProps.TwistMode = JointDOFMode.Free;
+            jointProps.TwistDrive = new JointDriveProperties(
+                        JointDriveMode.Position,
+                        new SpringProperties(50000f, 10000f, 0f),
+                        1000000.0f);
+            jointProps.DriveTargetOrientation = new Quaternion(0f, 0f, 0f, 1f);
+
+            for (int n = 1; n < _links.Length; n++)
+            {
+                Vector3 axis = _parameters[n].Rotation;
+                // A cyclic swap of a unit axis gives a unit normal at right angles to it.
+                Vector3 normal = new Vector3(axis.Y, axis.Z, axis.X);
+                // The entities are filled in on the first Update. The joint sits at link n's
+                // origin, which is link n's transform less link n-1's in link n-1's frame.
+                _joints[n - 1] = PhysicsJoint.Create(new JointProperties(jointProps, new EntityJointConnector[]
+                {
+                    new EntityJointConnector(null, normal, axis, _parameters[n].Config.Transform - _parameters[n - 1].Config.Transform),
+                    new EntityJointConnector(null, normal, axis, new Vector3())
+                }));
+                _joints[n - 1].State.Name = "J" + n.ToString(CultureInfo.InvariantCulture);
+            }
+
+            // The state's description says the cable works only with the IRB6620.
+            if (simulateCable && model == RobotModel.IRB6620)
+            {
+                ABBCableEntity cable = new ABBCableEntity(_links[3], _links[6]);
+                cable.State.Name = "ABBCable: " + Guid.NewGuid().ToString("B");
+                InsertEntity(cable);
+            }
+        }
+
+        /// <summary>
+        /// Sets the joint angles at the next frame.
+        /// </summary>
+        /// <param name="values">degrees, one per axis in order; those past the sixth are ignored</param>
+        public void SetJointAngles(float[] values)
+        {
+            // Copied here, so a null array throws to the caller and not on the frame.
+            float[] angles = new float[Math.Min(values.Length, _joints.Length)];
+            Array.Copy(values, angles, angles.Length);
+            DeferredTaskQueue.Post(new Task<float[]>(angles, new Handler<float[]>(SetJointAnglesInternal)));
+        }
+
+        void SetJointAnglesInternal(float[] angles)
+        {
+            for (int i = 0; i < angles.Length; i++)
+            {
+                xna.Quaternion quat = xna.Quaternion.CreateFromAxisAngle(
+                    TypeConversion.ToXNA(_parameters[i + 1].Rotation), xna.MathHelper.ToRadians(angles[i]));
+                _joints[i].SetAngularDriveOrientation(TypeConversion.FromXNA(quat));
+            }
+        }
+
+        /// <summary>
+        /// Makes the base kinematic and wires and inserts the joints on the first frame, when the
+        /// links have their physics entities.
+        /// </summary>
+        public override void Update(FrameUpdate update)
+        {
+            if (_firstUpdate)
+            {
+                _firstUpdate = false;
+                _links[0].PhysicsEntity.IsKinematic = true;
+                for (int n = 1; n < _links.Length; n++)
+                {
+                    _joints[n - 1].State.Connectors[0].Entity = _links[n - 1];
+                    _joints[n - 1].State.Connectors[1].Entity = _links[n];
+                    PhysicsEngine.InsertJoint(_joints[n - 1]);
+                }
+            }
+
+            base.Update(update);
+        }
+    }
+
+    /// <summary>
     /// Chain of capsule links held together by free swing and twist joints, hung between two
     /// entities. Joint count is one more than link count, so joint i joins link i-1 to link i, and
     /// the first and last joints attach to the two end entities.

@@ -16,10 +16,10 @@ using Microsoft.Robotics.Simulation;
 using Microsoft.Robotics.Simulation.Engine;
 using Microsoft.Robotics.Simulation.Physics;
 using W3C.Soap;
-using Xna = Microsoft.Xna.Framework;
 
 namespace Microsoft.Robotics.Simulation.Engine
 {
+	using Xna = Microsoft.Xna.Framework;
 	[Description("The ball cannon entity.")]
 	[DataContract()]
 	public class BallCannonEntity : VisualEntity

@@ -9,7 +9,7 @@ using Microsoft.Robotics.PhysicalModel;
 using Microsoft.Robotics.Simulation;
 using Microsoft.Robotics.Simulation.Engine;
 using Microsoft.Robotics.Simulation.Physics;
-using Xna = Microsoft.Xna.Framework;
+using xna = Microsoft.Xna.Framework;
 
 namespace Microsoft.Robotics.Simulation.Engine
 {
@@ -26,7 +26,7 @@ namespace Microsoft.Robotics.Simulation.Engine
 		private float _radius = 0.5f;
 		private Vector3 _force = new Vector3();
 		private Vector3 _position = new Vector3();
-		private Xna.Vector3 _start_position = new Xna.Vector3();
+		private xna.Vector3 _start_position = new xna.Vector3();
 		private string _texture = "";
 		private Vector4 _color = new Vector4();
 
@@ -142,7 +142,7 @@ namespace Microsoft.Robotics.Simulation.Engine
 				if (_life_range > 0) 
 				{
 					// Check if life range has been exceeded.
-					float distance = Xna.Vector3.Distance(Position, _start_position);
+					float distance = xna.Vector3.Distance(Position, _start_position);
 					if(distance > _life_range) 
 					{
 						// Removal is posted, not immediate; the return skips the force and the

@@ -127,7 +127,7 @@ namespace Microsoft.Robotics.Services.Simulation.CyreRo
             // Joint updates are received outside the main interleave, so they can run alongside
             // exclusive handlers and may see _entity as null before insertion or after deletion.
             Activate(
-                Arbiter.Receive(true, _quariliaNotifyPort, JointStreamHandler)
+                Arbiter.Receive<QuariLia.JointValuesEvent>(true, _quariliaNotifyPort, JointStreamHandler)
             );
             // The subscription is requested on both paths, before any entity may exist; events
             // that arrive while _entity is null are ignored.

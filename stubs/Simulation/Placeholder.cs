@@ -1,1 +1,0 @@
-namespace X3 { class Y {} }

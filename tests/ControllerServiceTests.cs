@@ -4,6 +4,7 @@ namespace Robotics.Tests
     using System.Linq;
     using System.Xml.Linq;
     using DRAVEVIO.Robotics.Controllers.Discovery;
+    using Microsoft.Dss.Core;
     using Xunit;
 
     /// <summary>The ACPM controller service, /tallador, as the host starts it.</summary>
@@ -72,14 +73,23 @@ namespace Robotics.Tests
         public void Get_WithoutSystem_IsTheDisconnectedDefault()
         {
             Systems.Make();
-            using (HostSession host = new HostSession(Manifest))
+            try
             {
-                foreach (XElement state in new XElement[] { host.Xml("/tallador Get"), host.Xml("/tallador HttpGet").Element("State") })
+                using (HostSession host = new HostSession(Manifest))
                 {
-                    Assert.Equal("false", (string)state.Element("Connected"));
-                    Assert.Equal("Unknown", (string)state.Element("SystemName"));
-                    Assert.Equal("0.0.0.0", (string)state.Element("Version"));
+                    foreach (XElement state in new XElement[] { host.Xml("/tallador Get"), host.Xml("/tallador HttpGet").Element("State") })
+                    {
+                        Assert.Equal("false", (string)state.Element("Connected"));
+                        Assert.Equal("Unknown", (string)state.Element("SystemName"));
+                        Assert.Equal("0.0.0.0", (string)state.Element("Version"));
+                    }
                 }
+            }
+            finally
+            {
+                // A service that failed to start stays listed (HostSession is never made), so the
+                // next test would find it at /tallador.
+                ServiceDirectory.Clear();
             }
         }
 
@@ -248,8 +258,13 @@ namespace Robotics.Tests
                 host.Run(SetCounter("1"));
                 Assert.Null(host.Next(500));
 
-                host.Run("/tallador AddDigitalSignalSubscription <DigitalSignalNameRef><Name>AcpmOutput</Name></DigitalSignalNameRef>");
-                Next(host, "AddDigitalSignalSubscription");
+                // Added twice, the signal is still watched once.
+                for (int i = 0; i < 2; i++)
+                {
+                    host.Run("/tallador AddDigitalSignalSubscription <DigitalSignalNameRef><Name>AcpmOutput</Name></DigitalSignalNameRef>");
+                    Next(host, "AddDigitalSignalSubscription");
+                }
+
                 host.Run(SetOutput(false));
                 XElement signal = Next(host, "SetDigitalSignal");
                 Assert.Equal("AcpmOutput", (string)signal.Element("Name"));
@@ -262,6 +277,7 @@ namespace Robotics.Tests
                 Assert.Equal("Counter", (string)data.Element("Name"));
                 Assert.Equal("2", (string)data.Element("Value"));
                 Assert.Null(host.Next(500));
+                Assert.Equal(new[] { "IO/AcpmOutput", "Rapid/MainModule/Counter" }, Items(host.Xml("/tallador Get"), "ActiveSubscriptions"));
             }
         }
     }

@@ -81,11 +81,19 @@ namespace DRAVEVIO.Robotics.RobAPI.Interop.RobInfoStreamLib
         private readonly object _lock = new object();
 
         /// <summary>
-        /// Binds the stream to the system "/{system id}/INFOSTREAM"; an unknown system throws
-        /// COMException, as does every later call on a stream that is not bound.
+        /// Sets the stream to its defaults (no definitions, no subscribers) and binds it to the
+        /// system "/{system id}/INFOSTREAM"; an unknown system throws COMException, as does every
+        /// later call on a stream that is not bound.
         /// </summary>
         public void Init(ref RobInParams rip, string url)
         {
+            lock (_lock)
+            {
+                _definitions.Clear();
+                _sinks.Clear();
+                _lastId = 0;
+            }
+
             _system = Systems.Find(url);
         }
 

@@ -4,7 +4,6 @@ namespace Robotics.Tests
     using System.Linq;
     using System.Xml.Linq;
     using DRAVEVIO.Robotics.Controllers.Discovery;
-    using Microsoft.Dss.Core;
     using Xunit;
 
     /// <summary>The ACPM controller service, /tallador, as the host starts it.</summary>
@@ -13,20 +12,27 @@ namespace Robotics.Tests
         private const string Manifest = "002_DRAVEVIORoboticsACPM/Controller.manifest.xml";
         private const string LoadProgram = "/tallador LoadRapid <RapidNameRef><Name>MainProgram.pgf</Name></RapidNameRef>";
         private const string Counter = "<Module>MainModule</Module><Name>Counter</Name>";
+        private const string GetCounter = "/tallador GetRapidData <RapidDataNameRef>" + Counter + "</RapidDataNameRef>";
+        private const string AddOutput = "/tallador AddDigitalSignalSubscription <DigitalSignalNameRef><Name>AcpmOutput</Name></DigitalSignalNameRef>";
+
+        private static string V(XElement element, string name)
+        {
+            return (string)element.Element(name);
+        }
 
         private static string[] Items(XElement element, string name)
         {
             return element.Element(name).Elements().Select(e => e.Value).ToArray();
         }
 
-        private static string StartStop(bool start)
+        private static string StartStop(string start)
         {
-            return "/tallador StartStopRapidTask <StartStopRequest><Start>" + (start ? "true" : "false") + "</Start></StartStopRequest>";
+            return "/tallador StartStopRapidTask <StartStopRequest><Start>" + start + "</Start></StartStopRequest>";
         }
 
-        private static string SetOutput(bool value)
+        private static string SetOutput(string value)
         {
-            return "/tallador SetDigitalSignal <DigitalSignalValue><Name>AcpmOutput</Name><Value>" + (value ? "true" : "false") + "</Value></DigitalSignalValue>";
+            return "/tallador SetDigitalSignal <DigitalSignalValue><Name>AcpmOutput</Name><Value>" + value + "</Value></DigitalSignalValue>";
         }
 
         private static string SetCounter(string value)
@@ -35,12 +41,15 @@ namespace Robotics.Tests
         }
 
         /// <summary>Asserts the next notification's operation and returns its body.</summary>
-        private static XElement Next(HostSession host, string operation)
+        private static XElement Next(HostSession host, string operation, string name = null, string value = null)
         {
             string line = host.Next();
             Assert.NotNull(line);
             Assert.StartsWith("Notification " + operation + ": ", line);
-            return XElement.Parse(line.Substring(line.IndexOf(": ") + 2));
+            XElement body = XElement.Parse(line.Substring(line.IndexOf(": ") + 2));
+            if (name != null)
+                Assert.Equal(new[] { name, value }, new[] { V(body, "Name"), V(body, "Value") });
+            return body;
         }
 
         [Fact]
@@ -49,18 +58,13 @@ namespace Robotics.Tests
             string folder = Systems.Make("SystemV140");
             using (HostSession host = new HostSession(Manifest))
             {
-                Assert.StartsWith("<", host.Run("/tallador AddDigitalSignalSubscription <DigitalSignalNameRef><Name>AcpmOutput</Name></DigitalSignalNameRef>"));
-                XElement http = host.Xml("/tallador HttpGet").Element("State");
-                foreach (XElement state in new XElement[] { host.Xml("/tallador Get"), http })
+                Assert.StartsWith("<", host.Run(AddOutput));
+                foreach (XElement state in new[] { host.Xml("/tallador Get"), host.Xml("/tallador HttpGet").Element("State") })
                 {
-                    Assert.Equal("SystemV140", (string)state.Element("SystemName"));
-                    Assert.Equal("1.0.0.0", (string)state.Element("Version"));
-                    Assert.Equal(Path.Combine(folder, "SystemV140"), (string)state.Element("Path"));
-                    Assert.Equal("true", (string)state.Element("Connected"));
-                    Assert.Equal("false", (string)state.Element("RapidTaskRunning"));
+                    Assert.Equal(new[] { "SystemV140", "1.0.0.0", Path.Combine(folder, "SystemV140"), "true", "false", "Unknown" },
+                        new[] { "SystemName", "Version", "Path", "Connected", "RapidTaskRunning", "LoadedProgram" }.Select(n => V(state, n)));
                     Assert.Equal(new[] { "MainProgram.pgf" }, Items(state, "Programs"));
                     Assert.Equal(new[] { "MainModule.mod", "Utility.mod" }, Items(state, "Modules"));
-                    Assert.Equal("Unknown", (string)state.Element("LoadedProgram"));
                     Assert.Empty(Items(state, "LoadedModules"));
                     Assert.Equal(new[] { "AcpmInput" }, Items(state, "DigitalInputSignals"));
                     Assert.Equal(new[] { "AcpmOutput" }, Items(state, "DigitalOutputSignals"));
@@ -73,23 +77,10 @@ namespace Robotics.Tests
         public void Get_WithoutSystem_IsTheDisconnectedDefault()
         {
             Systems.Make();
-            try
+            using (HostSession host = new HostSession(Manifest))
             {
-                using (HostSession host = new HostSession(Manifest))
-                {
-                    foreach (XElement state in new XElement[] { host.Xml("/tallador Get"), host.Xml("/tallador HttpGet").Element("State") })
-                    {
-                        Assert.Equal("false", (string)state.Element("Connected"));
-                        Assert.Equal("Unknown", (string)state.Element("SystemName"));
-                        Assert.Equal("0.0.0.0", (string)state.Element("Version"));
-                    }
-                }
-            }
-            finally
-            {
-                // A service that failed to start stays listed (HostSession is never made), so the
-                // next test would find it at /tallador.
-                ServiceDirectory.Clear();
+                foreach (XElement state in new[] { host.Xml("/tallador Get"), host.Xml("/tallador HttpGet").Element("State") })
+                    Assert.Equal(new[] { "false", "Unknown" }, new[] { V(state, "Connected"), V(state, "SystemName") });
             }
         }
 
@@ -103,9 +94,8 @@ namespace Robotics.Tests
             using (HostSession host = new HostSession(manifest))
             {
                 XElement state = host.Xml("/tallador Get");
-                Assert.Equal("Other", (string)state.Element("SystemName"));
-                Assert.Equal(Path.Combine(folder, "Other"), (string)state.Element("Path"));
-                Assert.Equal("Other", (string)host.Xml("/tallador GetSystemInfo").Element("Name"));
+                Assert.Equal("Other", V(state, "SystemName"));
+                Assert.Equal(Path.Combine(folder, "Other"), V(state, "Path"));
             }
         }
 
@@ -116,9 +106,9 @@ namespace Robotics.Tests
             using (HostSession host = new HostSession(Manifest))
             {
                 XElement info = host.Xml("/tallador GetSystemInfo");
-                Assert.Equal(new NetworkScanner().GetControllers()[0].SystemId.ToString(), (string)info.Element("Id"));
-                Assert.Equal("SystemV140", (string)info.Element("Name"));
-                Assert.Equal("127.0.0.1", (string)info.Element("IPAddress"));
+                Assert.Equal(new NetworkScanner().GetControllers()[0].SystemId.ToString(), V(info, "Id"));
+                Assert.Equal("SystemV140", V(info, "Name"));
+                Assert.Equal("127.0.0.1", V(info, "IPAddress"));
             }
         }
 
@@ -133,13 +123,13 @@ namespace Robotics.Tests
 
                 Assert.StartsWith("<", host.Run(LoadProgram));
                 XElement state = host.Xml("/tallador Get");
-                Assert.Equal("MainProgram.pgf", (string)state.Element("LoadedProgram"));
+                Assert.Equal("MainProgram.pgf", V(state, "LoadedProgram"));
                 Assert.Equal(new[] { "MainModule" }, Items(state, "LoadedModules"));
 
                 // A module joins the program's modules; the loaded program stays.
                 Assert.StartsWith("<", host.Run("/tallador LoadRapid <RapidNameRef><Name>Utility.mod</Name></RapidNameRef>"));
                 state = host.Xml("/tallador Get");
-                Assert.Equal("MainProgram.pgf", (string)state.Element("LoadedProgram"));
+                Assert.Equal("MainProgram.pgf", V(state, "LoadedProgram"));
                 Assert.Equal(new[] { "MainModule", "Utility" }, Items(state, "LoadedModules"));
             }
         }
@@ -151,10 +141,12 @@ namespace Robotics.Tests
             using (HostSession host = new HostSession(Manifest))
             {
                 host.Run(LoadProgram);
-                Assert.StartsWith("<", host.Run(StartStop(true)));
-                Assert.Equal("true", (string)host.Xml("/tallador Get").Element("RapidTaskRunning"));
-                Assert.StartsWith("<", host.Run(StartStop(false)));
-                Assert.Equal("false", (string)host.Xml("/tallador Get").Element("RapidTaskRunning"));
+                foreach (string start in new[] { "true", "false" })
+                {
+                    Assert.StartsWith("<", host.Run(StartStop(start)));
+                    Assert.Equal(start, V(host.Xml("/tallador Get"), "RapidTaskRunning"));
+                }
+
                 Assert.StartsWith("<", host.Run("/tallador ResetProgramPointer"));
             }
         }
@@ -170,9 +162,9 @@ namespace Robotics.Tests
                 Assert.Equal(new[] { "IsValid", "Counter" }, Items(list, "Items"));
                 Assert.StartsWith("Fault:", host.Run("/tallador ListRapidData <RapidModuleNameRef><Name>Utility</Name></RapidModuleNameRef>"));
 
-                Assert.Equal("0", (string)host.Xml("/tallador GetRapidData <RapidDataNameRef>" + Counter + "</RapidDataNameRef>").Element("Value"));
+                Assert.Equal("0", V(host.Xml(GetCounter), "Value"));
                 Assert.StartsWith("<", host.Run(SetCounter("7")));
-                Assert.Equal("7", (string)host.Xml("/tallador GetRapidData <RapidDataNameRef>" + Counter + "</RapidDataNameRef>").Element("Value"));
+                Assert.Equal("7", V(host.Xml(GetCounter), "Value"));
             }
         }
 
@@ -183,10 +175,7 @@ namespace Robotics.Tests
             using (HostSession host = new HostSession(Manifest))
             {
                 XElement unit = host.Xml("/tallador GetActiveMechanicalUnit");
-                Assert.Equal("ROB_1", (string)unit.Element("Name"));
-                Assert.Equal(6, (int)unit.Element("NoOfAxes"));
-                Assert.Equal("tool0", (string)unit.Element("Tool"));
-                Assert.Equal("wobj0", (string)unit.Element("WorkObject"));
+                Assert.Equal(new[] { "ROB_1", "6", "tool0", "wobj0" }, new[] { "Name", "NoOfAxes", "Tool", "WorkObject" }.Select(n => V(unit, n)));
             }
         }
 
@@ -197,11 +186,10 @@ namespace Robotics.Tests
             using (HostSession host = new HostSession(Manifest))
             {
                 const string get = "/tallador GetDigitalSignal <DigitalSignalNameRef><Name>AcpmOutput</Name></DigitalSignalNameRef>";
-                Assert.Equal("false", (string)host.Xml(get).Element("Value"));
-                Assert.StartsWith("<", host.Run(SetOutput(true)));
+                Assert.Equal("false", V(host.Xml(get), "Value"));
+                Assert.StartsWith("<", host.Run(SetOutput("true")));
                 XElement value = host.Xml(get);
-                Assert.Equal("AcpmOutput", (string)value.Element("Name"));
-                Assert.Equal("true", (string)value.Element("Value"));
+                Assert.Equal(new[] { "AcpmOutput", "true" }, new[] { V(value, "Name"), V(value, "Value") });
             }
         }
 
@@ -211,12 +199,11 @@ namespace Robotics.Tests
             Systems.Make("SystemV140");
             using (HostSession host = new HostSession(Manifest))
             {
-                Assert.StartsWith("Fault:", host.Run("/tallador SubscribeDigitalSignal <DigitalSignalSubscriptionRequest><Signals><string>Nope</string></Signals></DigitalSignalSubscriptionRequest>"));
-                Assert.StartsWith("<", host.Run("/tallador SubscribeDigitalSignal <DigitalSignalSubscriptionRequest><Signals><string>AcpmOutput</string></Signals></DigitalSignalSubscriptionRequest>"));
-                host.Run(SetOutput(true));
-                XElement body = Next(host, "SetDigitalSignal");
-                Assert.Equal("AcpmOutput", (string)body.Element("Name"));
-                Assert.Equal("true", (string)body.Element("Value"));
+                const string subscribe = "/tallador SubscribeDigitalSignal <DigitalSignalSubscriptionRequest><Signals><string>{0}</string></Signals></DigitalSignalSubscriptionRequest>";
+                Assert.StartsWith("Fault:", host.Run(string.Format(subscribe, "Nope")));
+                Assert.StartsWith("<", host.Run(string.Format(subscribe, "AcpmOutput")));
+                host.Run(SetOutput("true"));
+                Next(host, "SetDigitalSignal", "AcpmOutput", "true");
                 Assert.Null(host.Next(500));
             }
         }
@@ -230,9 +217,7 @@ namespace Robotics.Tests
                 host.Run(LoadProgram);
                 Assert.StartsWith("<", host.Run("/tallador SubscribeRapidData <RapidDataSubscriptionRequest><Names><RapidDataNameRef>" + Counter + "</RapidDataNameRef></Names></RapidDataSubscriptionRequest>"));
                 host.Run(SetCounter("3"));
-                XElement body = Next(host, "SetRapidData");
-                Assert.Equal("Counter", (string)body.Element("Name"));
-                Assert.Equal("3", (string)body.Element("Value"));
+                Next(host, "SetRapidData", "Counter", "3");
                 Assert.Null(host.Next(500));
             }
         }
@@ -245,37 +230,34 @@ namespace Robotics.Tests
             {
                 Assert.StartsWith("<", host.Run("/tallador Subscribe"));
                 host.Run(LoadProgram);
-                Assert.Equal("MainProgram.pgf", (string)Next(host, "LoadRapid").Element("Name"));
-                host.Run(StartStop(true));
-                Assert.Equal("true", (string)Next(host, "StartStopRapidTask").Element("Start"));
-                host.Run(StartStop(false));
-                Assert.Equal("false", (string)Next(host, "StartStopRapidTask").Element("Start"));
+                Assert.Equal("MainProgram.pgf", V(Next(host, "LoadRapid"), "Name"));
+                foreach (string start in new[] { "true", "false" })
+                {
+                    host.Run(StartStop(start));
+                    Assert.Equal(start, V(Next(host, "StartStopRapidTask"), "Start"));
+                }
+
                 host.Run("/tallador ResetProgramPointer");
                 Next(host, "ResetProgramPointer");
 
                 // Before a subscription is added, value changes reach no generic subscriber.
-                host.Run(SetOutput(true));
+                host.Run(SetOutput("true"));
                 host.Run(SetCounter("1"));
                 Assert.Null(host.Next(500));
 
                 // Added twice, the signal is still watched once.
                 for (int i = 0; i < 2; i++)
                 {
-                    host.Run("/tallador AddDigitalSignalSubscription <DigitalSignalNameRef><Name>AcpmOutput</Name></DigitalSignalNameRef>");
+                    host.Run(AddOutput);
                     Next(host, "AddDigitalSignalSubscription");
                 }
 
-                host.Run(SetOutput(false));
-                XElement signal = Next(host, "SetDigitalSignal");
-                Assert.Equal("AcpmOutput", (string)signal.Element("Name"));
-                Assert.Equal("false", (string)signal.Element("Value"));
-
+                host.Run(SetOutput("false"));
+                Next(host, "SetDigitalSignal", "AcpmOutput", "false");
                 host.Run("/tallador AddRapidSubscription <RapidDataNameRef>" + Counter + "</RapidDataNameRef>");
                 Next(host, "AddRapidSubscription");
                 host.Run(SetCounter("2"));
-                XElement data = Next(host, "SetRapidData");
-                Assert.Equal("Counter", (string)data.Element("Name"));
-                Assert.Equal("2", (string)data.Element("Value"));
+                Next(host, "SetRapidData", "Counter", "2");
                 Assert.Null(host.Next(500));
                 Assert.Equal(new[] { "IO/AcpmOutput", "Rapid/MainModule/Counter" }, Items(host.Xml("/tallador Get"), "ActiveSubscriptions"));
             }

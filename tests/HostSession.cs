@@ -18,8 +18,16 @@ namespace Robotics.Tests
                 if (line.StartsWith("Notification "))
                     Notifications.Add(line);
             });
-            foreach (string manifest in manifests)
-                _host.Load(Path.IsPathRooted(manifest) ? manifest : Path.Combine(Root, manifest));
+            try
+            {
+                foreach (string manifest in manifests)
+                    _host.Load(Path.IsPathRooted(manifest) ? manifest : Path.Combine(Root, manifest));
+            }
+            catch
+            {
+                _host.DropAll();
+                throw;
+            }
         }
 
         public BlockingCollection<string> Notifications { get; } = new BlockingCollection<string>();

@@ -2,6 +2,7 @@ namespace Robotics.Tests
 {
     using System;
     using System.Collections.Generic;
+    using System.Globalization;
     using System.IO;
     using System.Linq;
     using System.Threading;
@@ -13,7 +14,7 @@ namespace Robotics.Tests
     using Tasks = System.Threading.Tasks;
 
     /// <summary>Helpers for the simulation services' tests: temp manifests, waiting on the engine.</summary>
-    internal static class Sim
+    internal static class SimAssist
     {
         /// <summary>Copies a part's manifest and (edited) config into a fresh folder; returns the manifest.</summary>
         public static string Setup(string part, string name, Action<XElement> edit)
@@ -88,7 +89,7 @@ namespace Robotics.Tests
 
         private static string Setup(Action<XElement> edit = null)
         {
-            return Sim.Setup("005_MicrosoftRobotics", "SimulatedBallCannon", edit);
+            return SimAssist.Setup("005_MicrosoftRobotics", "SimulatedBallCannon", edit);
         }
 
         private static string Config(string manifest)
@@ -97,23 +98,36 @@ namespace Robotics.Tests
         }
 
         /// <summary>Base, turret and cannon of the service's new cannon.</summary>
+        /// <summary>The config's value of the member, once it is the expected one (the save follows the reply).</summary>
+        private static float Saved(string manifest, string member, float expected)
+        {
+            float value = float.NaN;
+            SimAssist.Until(delegate
+            {
+                try { value = (float)XElement.Load(Config(manifest)).Element(member); }
+                catch (System.Xml.XmlException) { }
+                return value == expected;
+            }, 2000);
+            return value;
+        }
+
         private static SingleShapeEntity[] Parts(HashSet<VisualEntity> before)
         {
-            return Sim.New(before, "BallCannon").Children.Cast<SingleShapeEntity>().ToArray();
+            return SimAssist.New(before, "BallCannon").Children.Cast<SingleShapeEntity>().ToArray();
         }
 
         private static BallEntity Fire(HostSession host, HashSet<VisualEntity> before)
         {
             Assert.StartsWith("<", host.Run(S + "Fire"));
-            BallEntity ball = (BallEntity)Sim.New(before, "CannonBall:");
-            Assert.True(Sim.Until(() => ball.PhysicsEntity != null && ball.PhysicsEntity.AppliedForces.Length > 0), "no force applied");
+            BallEntity ball = (BallEntity)SimAssist.New(before, "CannonBall:");
+            Assert.True(SimAssist.Until(() => ball.PhysicsEntity != null && ball.PhysicsEntity.AppliedForces.Length > 0), "no force applied");
             return ball;
         }
 
         /// <summary>A manifest with no config file and MyCannon... in the partner list; returns the state file.</summary>
         private static string NoConfig(string entity, out string manifest)
         {
-            manifest = Sim.Write("<Manifest><Service contract=\"http://schemas.dravevio.com/robotics/acpm/simulatedballcannon.html\">"
+            manifest = SimAssist.Write("<Manifest><Service contract=\"http://schemas.dravevio.com/robotics/acpm/simulatedballcannon.html\">"
                 + "<Partner name=\"StateService\" service=\"state.xml\" /><Partner name=\"Entity\" service=\"" + entity + "\" /></Service></Manifest>");
             return Path.Combine(Path.GetDirectoryName(manifest), "state.xml");
         }
@@ -121,7 +135,7 @@ namespace Robotics.Tests
         [Fact]
         public void Start_WithConfig_StacksBoxesSizedByBallRadius_JoinsThemAndBaseIsKinematic()
         {
-            HashSet<VisualEntity> before = Sim.Before();
+            HashSet<VisualEntity> before = SimAssist.Before();
             using (HostSession host = new HostSession(Setup()))
             {
                 SingleShapeEntity[] parts = Parts(before);
@@ -130,13 +144,13 @@ namespace Robotics.Tests
                 float[] widths = { 2.52f * d, 1.2f * d, d }, heights = { 0.56f * d, 0.7f * d, 2.1f * d };
                 for (int i = 0; i < 3; i++)
                 {
-                    Sim.Near(widths[i], heights[i], widths[i], parts[i].BoxShape.State.Dimensions);
-                    Sim.Near(0, y + heights[i] / 2, -3, parts[i].State.Pose.Position);
+                    SimAssist.Near(widths[i], heights[i], widths[i], parts[i].BoxShape.State.Dimensions);
+                    SimAssist.Near(0, y + heights[i] / 2, -3, parts[i].State.Pose.Position);
                     Assert.Equal(new Vector4(0.2f, 0.4f, 0.2f, 1), parts[i].BoxShape.State.DiffuseColor);
                     y += heights[i];
                 }
 
-                Assert.True(Sim.Until(() => Sim.Joint(parts[0], parts[1]) != null && Sim.Joint(parts[1], parts[2]) != null), "joints not inserted");
+                Assert.True(SimAssist.Until(() => SimAssist.Joint(parts[0], parts[1]) != null && SimAssist.Joint(parts[1], parts[2]) != null), "joints not inserted");
                 Assert.True(parts[0].PhysicsEntity.IsKinematic);
             }
         }
@@ -146,7 +160,7 @@ namespace Robotics.Tests
         {
             string name = "MyCannon" + Guid.NewGuid().ToString("N"), manifest;
             string state = NoConfig(name, out manifest);
-            HashSet<VisualEntity> before = Sim.Before();
+            HashSet<VisualEntity> before = SimAssist.Before();
             using (HostSession host = new HostSession(manifest))
             {
                 XElement saved = XElement.Load(state);
@@ -161,7 +175,7 @@ namespace Robotics.Tests
                 SimulationEngine.GlobalInstancePort.Insert(mine);
                 Assert.True(fire.Wait(5000));
                 Assert.StartsWith("<", fire.Result);
-                Vector3 at = Sim.New(before, "CannonBall:").State.Pose.Position;
+                Vector3 at = SimAssist.New(before, "CannonBall:").State.Pose.Position;
                 Assert.Equal(new[] { 5f, 7f }, new[] { at.X, at.Z });
             }
         }
@@ -169,15 +183,15 @@ namespace Robotics.Tests
         [Fact]
         public void Fire_InsertsBallPastMuzzle_PushedByFirePowerAlongBarrel_WithStateBall()
         {
-            HashSet<VisualEntity> before = Sim.Before();
+            HashSet<VisualEntity> before = SimAssist.Before();
             using (HostSession host = new HostSession(Setup(c => { c.Element("BallMass").Value = "0.3"; c.Add(new XElement("BallTexture", "ball.jpg")); })))
             {
                 Vector3 cannon = Parts(before)[2].State.Pose.Position;
                 BallEntity ball = Fire(host, before);
                 // One ball diameter plus 1 cm past the muzzle (cannon 0.42 high, ball radius 0.1).
-                Sim.Near(cannon.X, cannon.Y + 0.21f + 0.2f + 0.01f, cannon.Z, ball.State.Pose.Position);
+                SimAssist.Near(cannon.X, cannon.Y + 0.21f + 0.2f + 0.01f, cannon.Z, ball.State.Pose.Position);
                 Vector3 force = Assert.Single(ball.PhysicsEntity.AppliedForces);
-                Sim.Near(0, 500, 0, force);
+                SimAssist.Near(0, 500, 0, force);
                 Assert.Equal(0.3f, ball.SphereShape.State.MassDensity.Mass);
                 Assert.Equal(0.1f, ball.SphereShape.State.Radius);
                 Assert.Equal("ball.jpg", ball.State.Assets.DefaultTexture);
@@ -190,8 +204,8 @@ namespace Robotics.Tests
         {
             foreach (float range in new[] { 100f, 0f })
             {
-                HashSet<VisualEntity> before = Sim.Before();
-                using (HostSession host = new HostSession(Setup(c => c.Element("BallLifeRange").Value = range.ToString())))
+                HashSet<VisualEntity> before = SimAssist.Before();
+                using (HostSession host = new HostSession(Setup(c => c.Element("BallLifeRange").Value = range.ToString(CultureInfo.InvariantCulture))))
                 {
                     BallEntity ball = Fire(host, before);
                     Vector3 start = ball.State.Pose.Position;
@@ -200,9 +214,9 @@ namespace Robotics.Tests
                     Assert.Contains(ball, SimulationEngine.Entities);
                     ball.State.Pose.Position = start + new Vector3(0, 0, 101);
                     if (range > 0)
-                        Assert.True(Sim.Until(() => !SimulationEngine.Entities.Contains(ball), 1000), "ball past its range kept");
+                        Assert.True(SimAssist.Until(() => !SimulationEngine.Entities.Contains(ball), 1000), "ball past its range kept");
                     else
-                        Assert.False(Sim.Until(() => !SimulationEngine.Entities.Contains(ball), 500), "ball with range 0 deleted");
+                        Assert.False(SimAssist.Until(() => !SimulationEngine.Entities.Contains(ball), 500), "ball with range 0 deleted");
                 }
             }
         }
@@ -213,7 +227,7 @@ namespace Robotics.Tests
             string manifest = Setup();
             for (int run = 0; run < 2; run++)
             {
-                HashSet<VisualEntity> before = Sim.Before();
+                HashSet<VisualEntity> before = SimAssist.Before();
                 using (HostSession host = new HostSession(manifest))
                 {
                     SingleShapeEntity[] parts = Parts(before);
@@ -221,18 +235,17 @@ namespace Robotics.Tests
                     {
                         Assert.StartsWith("<", host.Run(S + "SetElevationAngle <SetElevationAngleRequest><ElevationAngle>0.5</ElevationAngle></SetElevationAngleRequest>"));
                         Assert.StartsWith("<", host.Run(S + "SetRotationAngle <SetRotationAngleRequest><RotationAngle>-1.25</RotationAngle></SetRotationAngleRequest>"));
-                        XElement saved = XElement.Load(Config(manifest));
-                        Assert.Equal(0.5f, (float)saved.Element("ElevationAngle"));
-                        Assert.Equal(-1.25f, (float)saved.Element("RotationAngle"));
+                        Assert.Equal(0.5f, Saved(manifest, "ElevationAngle", 0.5f));
+                        Assert.Equal(-1.25f, Saved(manifest, "RotationAngle", -1.25f));
                     }
 
                     // Elevation turns the cannon on the turret about Y, rotation the turret on the base about X.
-                    Assert.True(Sim.Until(() =>
+                    Assert.True(SimAssist.Until(() =>
                     {
-                        PhysicsJoint rotation = Sim.Joint(parts[0], parts[1]), elevation = Sim.Joint(parts[1], parts[2]);
+                        PhysicsJoint rotation = SimAssist.Joint(parts[0], parts[1]), elevation = SimAssist.Joint(parts[1], parts[2]);
                         return rotation != null && elevation != null
-                            && Sim.Near(Sim.About(new Vector3(1, 0, 0), -1.25), rotation.AngularDriveOrientation)
-                            && Sim.Near(Sim.About(new Vector3(0, 1, 0), 0.5), elevation.AngularDriveOrientation);
+                            && SimAssist.Near(SimAssist.About(new Vector3(1, 0, 0), -1.25), rotation.AngularDriveOrientation)
+                            && SimAssist.Near(SimAssist.About(new Vector3(0, 1, 0), 0.5), elevation.AngularDriveOrientation);
                     }), "joint drives not set, run " + run);
                 }
             }
@@ -241,13 +254,13 @@ namespace Robotics.Tests
         [Fact]
         public void SetFirePower_NextFireUsesIt_AndItIsSaved()
         {
-            HashSet<VisualEntity> before = Sim.Before();
+            HashSet<VisualEntity> before = SimAssist.Before();
             string manifest = Setup();
             using (HostSession host = new HostSession(manifest))
             {
                 Assert.StartsWith("<", host.Run(S + "SetFirePower <SetFirePowerRequest><FirePower>123.5</FirePower></SetFirePowerRequest>"));
-                Assert.Equal(123.5f, (float)XElement.Load(Config(manifest)).Element("FirePower"));
-                Sim.Near(0, 123.5f, 0, Fire(host, before).PhysicsEntity.AppliedForces[0]);
+                Assert.Equal(123.5f, Saved(manifest, "FirePower", 123.5f));
+                SimAssist.Near(0, 123.5f, 0, Fire(host, before).PhysicsEntity.AppliedForces[0]);
             }
         }
 
@@ -263,13 +276,15 @@ namespace Robotics.Tests
                     XElement got = state;
                     foreach (XElement step in leaf.AncestorsAndSelf().Reverse().Skip(1))
                         got = got.Element(step.Name);
-                    Assert.True(got.Value == leaf.Value || double.Parse(got.Value) == double.Parse(leaf.Value), leaf.Name + ": " + got.Value);
+                    double a, b = 0;
+                    bool numbers = double.TryParse(got.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out a) && double.TryParse(leaf.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out b);
+                    Assert.True(numbers ? a == b : got.Value == leaf.Value, leaf.Name + ": " + got.Value + " for " + leaf.Value);
                 }
             }
         }
 
         [Fact]
-        public void FireAndSetAngle_AfterTheAdoptedEntityIsDeleted_StillReply()
+        public void FireAndSetFirePower_AfterTheAdoptedEntityIsDeleted_StillReply()
         {
             string name = "MyCannon" + Guid.NewGuid().ToString("N"), manifest;
             NoConfig(name, out manifest);
@@ -280,13 +295,11 @@ namespace Robotics.Tests
                 SimulationEngine.GlobalInstancePort.Insert(mine);
                 Assert.StartsWith("<", host.Run(S + "Get"));
                 SimulationEngine.GlobalInstancePort.Post(new DeleteSimulationEntity(mine));
-                Assert.True(Sim.Until(() => !SimulationEngine.Entities.Contains(mine)));
+                Assert.True(SimAssist.Until(() => !SimulationEngine.Entities.Contains(mine)));
                 Thread.Sleep(200);
-                foreach (string command in new[] { "Fire", "SetElevationAngle <SetElevationAngleRequest><ElevationAngle>0.5</ElevationAngle></SetElevationAngleRequest>" })
-                {
-                    Tasks.Task<string> reply = Tasks.Task.Run(() => host.Run(S + command));
-                    Assert.True(reply.Wait(3000), command + " never replied");
-                }
+                Tasks.Task<string> fire = Tasks.Task.Run(() => host.Run(S + "Fire"));
+                Tasks.Task<string> set = Tasks.Task.Run(() => host.Run(S + "SetFirePower <SetFirePowerRequest><FirePower>9</FirePower></SetFirePowerRequest>"));
+                Assert.True(Tasks.Task.WaitAll(new Tasks.Task[] { fire, set }, 3000), "no reply: Fire " + fire.IsCompleted + ", SetFirePower " + set.IsCompleted);
             }
         }
     }

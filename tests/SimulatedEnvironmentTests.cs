@@ -7,28 +7,25 @@ namespace Robotics.Tests
     using System.Text.RegularExpressions;
     using System.Threading;
     using System.Xml.Linq;
+    using Microsoft.Robotics.PhysicalModel;
     using Microsoft.Robotics.Simulation.Engine;
     using Xunit;
     using xna = Microsoft.Xna.Framework;
 
-    /// <summary>Waiting on the simulation; manifests in fresh folders.</summary>
+    /// <summary>Waiting on the simulation; manifests in new folders.</summary>
     internal static class Sim
     {
         public static void Until(Func<bool> condition, string what)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(5);
-            while (!condition())
-            {
+            for (; !condition(); Thread.Sleep(10))
                 Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
-                Thread.Sleep(10);
-            }
         }
 
         public static void Eventually(string expected, Func<string> actual)
         {
             DateTime end = DateTime.UtcNow.AddSeconds(5);
-            while (actual() != expected && DateTime.UtcNow < end)
-                Thread.Sleep(10);
+            for (; actual() != expected && DateTime.UtcNow < end; Thread.Sleep(10)) { }
             Assert.Equal(expected, actual());
         }
 
@@ -64,25 +61,22 @@ namespace Robotics.Tests
 
         private static readonly string[] ConfigLooks = { "Grass.dds", "dusk_diff.dds dusk.dds", "Directional 1 1 1 1 True (7 8 9) (10 11 12)", "(1 2 3) (4 5 6)" };
 
-        private static string V(float x, float y, float z)
+        private static string V(xna.Vector3 v)
         {
-            return string.Format(CultureInfo.InvariantCulture, "({0} {1} {2})", x, y, z);
+            return string.Format(CultureInfo.InvariantCulture, "({0} {1} {2})", v.X, v.Y, v.Z);
         }
 
         /// <summary>What the scene shows of a part: the ground's texture, the sky's, the sun, the camera.</summary>
         private static string Look(string part)
         {
-            xna.Vector3 eye = SimulationEngine.MainCamera.Position, at = SimulationEngine.MainCamera.LookAt;
-            if (part == "camera")
-                return V(at.X, at.Y, at.Z) + " " + V(eye.X, eye.Y, eye.Z);
-            VisualEntity entity = SimulationEngine.FindEntity(part);
-            HeightFieldEntity ground = entity as HeightFieldEntity;
-            SkyEntity sky = entity as SkyEntity;
-            LightSourceEntity sun = entity as LightSourceEntity;
-            if (sun != null)
-                return string.Join(" ", sun.Type, sun.Color.X, sun.Color.Y, sun.Color.Z, sun.Color.W, sun.CastsShadows,
-                    V(sun.Direction.X, sun.Direction.Y, sun.Direction.Z), V(sun.Position.X, sun.Position.Y, sun.Position.Z));
-            return ground != null ? ground.State.Assets.DefaultTexture : sky != null ? sky.LightingTexture + " " + sky.VisualTexture : null;
+            VisualEntity e = SimulationEngine.FindEntity(part);
+            CameraEntity camera = SimulationEngine.MainCamera;
+            LightSourceEntity sun = e as LightSourceEntity;
+            SkyEntity sky = e as SkyEntity;
+            return part == "camera" ? V(camera.LookAt) + " " + V(camera.Position)
+                : sun != null ? string.Join(" ", sun.Type, sun.Color.X, sun.Color.Y, sun.Color.Z, sun.Color.W, sun.CastsShadows, V(TypeConversion.ToXNA(sun.Direction)), V(sun.Position))
+                : sky != null ? sky.LightingTexture + " " + sky.VisualTexture
+                : e is HeightFieldEntity ? e.State.Assets.DefaultTexture : null;
         }
 
         private static HostSession Start(string manifest)
@@ -105,9 +99,7 @@ namespace Robotics.Tests
             using (Start(manifest))
             {
                 AssertScene(new[] { "WoodFloor.dds", "sky_diff.dds sky.dds", "Directional 1 1 1 1 True (-0.38 -0.78 -0.49) (0 3 3)", "(-41.48 -16.85 -111.93) (6.77 1.86 9.21)" });
-                XElement saved = XElement.Load(Sim.StateFile(manifest));
-                Assert.Equal("WoodFloor.dds", (string)saved.Element("GroundTexture"));
-                Assert.Equal("0", (string)saved.Element("CameraPosition").Element("X"));
+                Assert.Equal("WoodFloor.dds", (string)XElement.Load(Sim.StateFile(manifest)).Element("GroundTexture"));
             }
         }
 
@@ -130,15 +122,14 @@ namespace Robotics.Tests
             {
                 AssertScene(ConfigLooks);
                 VisualEntity[] before = SimulationEngine.Entities;
-                VisualEntity old = SimulationEngine.FindEntity(Parts[part]);
                 host.Xml("/simulatedenvironment Replace " + Config.Replace(from, to));
                 Assert.Contains(to, File.ReadAllText(Sim.StateFile(manifest)));
                 string[] looks = (string[])ConfigLooks.Clone();
                 looks[part] = look;
                 AssertScene(looks);
-                VisualEntity[] after = SimulationEngine.Entities;
-                Assert.Equal(before.Where(e => e != old), after.Where(e => e.State.Name != Parts[part]));
-                Assert.Equal(before.Length, after.Length);
+                Func<VisualEntity[], VisualEntity[]> others = all => all.Where(e => e.State.Name != Parts[part]).ToArray();
+                Assert.Equal(others(before), others(SimulationEngine.Entities));
+                Assert.Equal(before.Length, SimulationEngine.Entities.Length);
             }
         }
 

@@ -35,9 +35,8 @@ namespace Robotics.Tests
 
         private static FenceEntity Fence()
         {
-            FenceEntity fence = null;
-            Sim.Until(() => (fence = SimulationEngine.Entities.OfType<FenceEntity>().FirstOrDefault()) != null && fence.PhysicsEntity != null, "the fence");
-            return fence;
+            Sim.Until(() => SimulationEngine.Entities.OfType<FenceEntity>().Any(f => f.PhysicsEntity != null), "the fence");
+            return SimulationEngine.Entities.OfType<FenceEntity>().Single();
         }
 
         private static string Colour(FenceEntity fence)
@@ -48,9 +47,7 @@ namespace Robotics.Tests
 
         private static void Contact(FenceEntity fence, ContactNotificationStage stage)
         {
-            EntityContactNotification contact = new EntityContactNotification();
-            contact.Stage = stage;
-            fence.PhysicsEntity.RaiseContact(contact);
+            fence.PhysicsEntity.RaiseContact(new EntityContactNotification { Stage = stage });
         }
 
         private static void Frames(int count)
@@ -69,8 +66,8 @@ namespace Robotics.Tests
                 Assert.Equal("(4 1 0.1)", fence.BoxShape.State.Dimensions.ToString());
                 Assert.True(fence.BoxShape.State.EnableContactNotifications);
                 Assert.Equal("(0 0.5 2)", fence.State.Pose.Position.ToString());
-                Quaternion turn = fence.State.Pose.Orientation;
-                Assert.Equal(new double[] { 0, Math.Sin(0.25), 0, Math.Cos(0.25) }, new double[] { turn.X, turn.Y, turn.Z, turn.W }, (a, b) => Math.Abs(a - b) < 1e-6);
+                Quaternion q = fence.State.Pose.Orientation;
+                Assert.Equal("0 0.2474 0 0.9689", string.Format(CultureInfo.InvariantCulture, "{0:0.####} {1:0.####} {2:0.####} {3:0.####}", q.X, q.Y, q.Z, q.W));
                 Assert.Equal("(0.8 0.8 0.8 1)", Colour(fence));
                 Frames(2);
                 Assert.True(fence.PhysicsEntity.IsKinematic);

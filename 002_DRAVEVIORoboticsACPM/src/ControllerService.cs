@@ -63,8 +63,9 @@ namespace DRAVEVIO.Robotics.ACPM
             this.StartScanner();
             this.UpdateState();
 
-            // Ensure the Rapid subsystem is started
-            this._rapid.StartSubsystem();
+            // Ensure the Rapid subsystem is started, where a controller was found
+            if (this._targetController != null)
+                this._rapid.StartSubsystem();
 
             // The base Start opens the service port, so handlers only run once the helpers and
             // initial state are in place.

@@ -123,7 +123,7 @@ namespace Microsoft.Dss.Hosting
             else if (op.BodyObject == null)
                 type.GetProperty("Body").SetValue(op, Activator.CreateInstance(bodyType), null);
             if (op is ISubscribe)
-                type.GetProperty("NotificationPort").SetValue(op, new PrintingPort(_print), null);
+                type.GetProperty("NotificationPort").SetValue(op, new PrintingPort(_print, NotificationOperation(type)), null);
             service.MainPort.PostUnknownType(op);
 
             object response = Dispatcher.Receive((IPortSet)op.ResponsePortObject, TimeSpan.FromSeconds(60));
@@ -131,6 +131,21 @@ namespace Microsoft.Dss.Hosting
                 return "Timeout";
             Fault fault = response as Fault;
             return fault != null ? "Fault: " + fault.Reason : DataXml.Write(response);
+        }
+
+        /// <summary>The operation a subscription's notification port takes (Port&lt;T&gt;: T), or null.</summary>
+        private static Type NotificationOperation(Type subscribe)
+        {
+            for (Type t = subscribe; t != null; t = t.BaseType)
+            {
+                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Subscribe<,,>))
+                {
+                    Type port = t.GetGenericArguments()[2];
+                    return port.IsGenericType ? port.GetGenericArguments()[0] : null;
+                }
+            }
+
+            return null;
         }
 
         /// <summary>Drops every running service, last started first.</summary>
@@ -151,16 +166,20 @@ namespace Microsoft.Dss.Hosting
         private class PrintingPort : IPort
         {
             private readonly Action<string> _print;
+            private readonly Type _operation;
 
-            public PrintingPort(Action<string> print)
+            public PrintingPort(Action<string> print, Type operation)
             {
                 _print = print;
+                _operation = operation;
             }
 
+            /// <summary>A body comes as the operation of the subscription's notification port.</summary>
             public void PostUnknownType(object item)
             {
                 DsspOperation op = item as DsspOperation;
-                _print("Notification " + item.GetType().Name + ": " + DataXml.Write(op != null ? op.BodyObject : item));
+                string name = op == null && _operation != null ? _operation.Name : item.GetType().Name;
+                _print("Notification " + name + ": " + DataXml.Write(op != null ? op.BodyObject : item));
             }
 
             public bool TryPostUnknownType(object item)

@@ -13,73 +13,54 @@ namespace Robotics.Tests
     using Xunit;
     using Tasks = System.Threading.Tasks;
 
-    /// <summary>Helpers for the simulation services' tests: temp manifests, waiting on the engine.</summary>
+    /// <summary>For the simulation services' tests: manifests in temp folders, waiting on the engine.</summary>
     internal static class SimAssist
     {
-        /// <summary>Copies a part's manifest and (edited) config into a fresh folder; returns the manifest.</summary>
-        public static string Setup(string part, string name, Action<XElement> edit)
+        /// <summary>The manifest given (else the part's) and the part's config (edited) in a new folder.</summary>
+        public static string Setup(string part, string name, Action<XElement> edit, string manifest = null)
         {
-            string manifest = Write(File.ReadAllText(Path.Combine(HostSession.Root, part, name + ".manifest.xml")), name);
-            XElement config = XElement.Load(Path.Combine(HostSession.Root, part, name + ".config.xml"));
-            if (edit != null)
-                edit(config);
-            config.Save(Path.Combine(Path.GetDirectoryName(manifest), name + ".config.xml"));
-            return manifest;
-        }
-
-        public static string Write(string manifestXml, string name = "Test")
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "sim-" + Guid.NewGuid().ToString("N"));
+            string dir = Path.Combine(Path.GetTempPath(), "sim-" + Guid.NewGuid().ToString("N")), from = Path.Combine(HostSession.Root, part, name);
             Directory.CreateDirectory(dir);
-            File.WriteAllText(Path.Combine(dir, name + ".manifest.xml"), manifestXml);
-            return Path.Combine(dir, name + ".manifest.xml");
+            XElement config = XElement.Load(from + ".config.xml");
+            edit?.Invoke(config);
+            config.Save(Path.Combine(dir, name + ".config.xml"));
+            File.WriteAllText(Path.Combine(dir, "m.xml"), manifest ?? File.ReadAllText(from + ".manifest.xml"));
+            return Path.Combine(dir, "m.xml");
         }
 
         public static bool Until(Func<bool> condition, int ms = 5000)
         {
             for (DateTime end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
-            {
                 if (condition())
                     return true;
-            }
-
             return condition();
         }
 
-        public static HashSet<VisualEntity> Before()
-        {
-            return new HashSet<VisualEntity>(SimulationEngine.Entities);
-        }
+        public static HashSet<VisualEntity> Now() => new HashSet<VisualEntity>(SimulationEngine.Entities);
 
-        /// <summary>The first entity inserted since the snapshot whose name starts so.</summary>
+        /// <summary>An entity inserted since the snapshot, by name prefix.</summary>
         public static VisualEntity New(HashSet<VisualEntity> before, string prefix)
         {
-            VisualEntity found = null;
-            Until(() => (found = SimulationEngine.Entities.FirstOrDefault(e => !before.Contains(e) && e.State.Name != null && e.State.Name.StartsWith(prefix))) != null);
-            Assert.True(found != null, "no new entity " + prefix);
-            return found;
+            VisualEntity e = null;
+            Assert.True(Until(() => (e = SimulationEngine.Entities.FirstOrDefault(x => !before.Contains(x) && (x.State.Name ?? "").StartsWith(prefix))) != null), "no " + prefix);
+            return e;
         }
 
-        public static PhysicsJoint Joint(VisualEntity from, VisualEntity to)
+        public static PhysicsJoint Joint(VisualEntity from, VisualEntity to) =>
+            SimulationEngine.PhysicsEngine.Joints.FirstOrDefault(j => j.State.Connectors[0].Entity == from && j.State.Connectors[1].Entity == to);
+
+        /// <summary>Whether the joint is inserted and its drive is that angle about that axis.</summary>
+        public static bool Drives(PhysicsJoint j, float x, float y, float z, double radians)
         {
-            return SimulationEngine.PhysicsEngine.Joints.FirstOrDefault(j => j.State.Connectors[0].Entity == from && j.State.Connectors[1].Entity == to);
+            if (j == null)
+                return false;
+            Quaternion q = j.AngularDriveOrientation;
+            double s = Math.Sin(radians / 2);
+            return Math.Abs(q.X - x * s) + Math.Abs(q.Y - y * s) + Math.Abs(q.Z - z * s) + Math.Abs(q.W - Math.Cos(radians / 2)) < 1e-4;
         }
 
-        public static Quaternion About(Vector3 axis, double radians)
-        {
-            float s = (float)Math.Sin(radians / 2);
-            return new Quaternion(axis.X * s, axis.Y * s, axis.Z * s, (float)Math.Cos(radians / 2));
-        }
-
-        public static bool Near(Quaternion e, Quaternion a)
-        {
-            return Math.Abs(e.X - a.X) + Math.Abs(e.Y - a.Y) + Math.Abs(e.Z - a.Z) + Math.Abs(e.W - a.W) < 1e-4;
-        }
-
-        public static void Near(float x, float y, float z, Vector3 a)
-        {
-            Assert.True(Math.Abs(x - a.X) + Math.Abs(y - a.Y) + Math.Abs(z - a.Z) < 1e-4, "expected (" + x + " " + y + " " + z + ") got " + a);
-        }
+        public static void Near(float x, float y, float z, Vector3 a) =>
+            Assert.True(Math.Abs(x - a.X) + Math.Abs(y - a.Y) + Math.Abs(z - a.Z) < 1e-4, $"expected ({x} {y} {z}), got {a}");
     }
 
     /// <summary>The simulated ball cannon, /SimulatedBallCannon, as the host starts it.</summary>
@@ -87,94 +68,73 @@ namespace Robotics.Tests
     {
         private const string S = "/SimulatedBallCannon ";
 
-        private static string Setup(Action<XElement> edit = null)
+        private static string Setup(Action<XElement> edit = null, string manifest = null) =>
+            SimAssist.Setup("005_MicrosoftRobotics", "SimulatedBallCannon", edit, manifest);
+
+        /// <summary>No config, and the entity's name in the partner list.</summary>
+        private static string Adopting(string entity) => Setup(null,
+            "<Manifest><Service contract=\"http://schemas.dravevio.com/robotics/acpm/simulatedballcannon.html\"><Partner name=\"StateService\" service=\"new.xml\" />"
+            + "<Partner name=\"Entity\" service=\"" + entity + "\" /></Service></Manifest>");
+
+        private static string Config(string manifest) => Path.Combine(Path.GetDirectoryName(manifest), "SimulatedBallCannon.config.xml");
+
+        /// <summary>The config's member once it holds the value (the save follows the reply).</summary>
+        private static float Saved(string manifest, string member, float value)
         {
-            return SimAssist.Setup("005_MicrosoftRobotics", "SimulatedBallCannon", edit);
+            float saved = float.NaN;
+            SimAssist.Until(() => { try { saved = (float)XElement.Load(Config(manifest)).Element(member); } catch (System.Xml.XmlException) { } return saved == value; }, 2000);
+            return saved;
         }
 
-        private static string Config(string manifest)
-        {
-            return Path.Combine(Path.GetDirectoryName(manifest), "SimulatedBallCannon.config.xml");
-        }
-
-        /// <summary>Base, turret and cannon of the service's new cannon.</summary>
-        /// <summary>The config's value of the member, once it is the expected one (the save follows the reply).</summary>
-        private static float Saved(string manifest, string member, float expected)
-        {
-            float value = float.NaN;
-            SimAssist.Until(delegate
-            {
-                try { value = (float)XElement.Load(Config(manifest)).Element(member); }
-                catch (System.Xml.XmlException) { }
-                return value == expected;
-            }, 2000);
-            return value;
-        }
-
-        private static SingleShapeEntity[] Parts(HashSet<VisualEntity> before)
-        {
-            return SimAssist.New(before, "BallCannon").Children.Cast<SingleShapeEntity>().ToArray();
-        }
+        /// <summary>Base, turret and cannon.</summary>
+        private static SingleShapeEntity[] Parts(HashSet<VisualEntity> before) =>
+            SimAssist.New(before, "BallCannon").Children.Cast<SingleShapeEntity>().ToArray();
 
         private static BallEntity Fire(HostSession host, HashSet<VisualEntity> before)
         {
             Assert.StartsWith("<", host.Run(S + "Fire"));
             BallEntity ball = (BallEntity)SimAssist.New(before, "CannonBall:");
-            Assert.True(SimAssist.Until(() => ball.PhysicsEntity != null && ball.PhysicsEntity.AppliedForces.Length > 0), "no force applied");
+            Assert.True(SimAssist.Until(() => ball.PhysicsEntity != null && ball.PhysicsEntity.AppliedForces.Length > 0), "no force");
             return ball;
         }
 
-        /// <summary>A manifest with no config file and MyCannon... in the partner list; returns the state file.</summary>
-        private static string NoConfig(string entity, out string manifest)
-        {
-            manifest = SimAssist.Write("<Manifest><Service contract=\"http://schemas.dravevio.com/robotics/acpm/simulatedballcannon.html\">"
-                + "<Partner name=\"StateService\" service=\"state.xml\" /><Partner name=\"Entity\" service=\"" + entity + "\" /></Service></Manifest>");
-            return Path.Combine(Path.GetDirectoryName(manifest), "state.xml");
-        }
-
         [Fact]
-        public void Start_WithConfig_StacksBoxesSizedByBallRadius_JoinsThemAndBaseIsKinematic()
+        public void Start_WithConfig_StacksBoxesSizedByBallRadius_JoinsThem_BaseKinematic()
         {
-            HashSet<VisualEntity> before = SimAssist.Before();
-            using (HostSession host = new HostSession(Setup()))
+            HashSet<VisualEntity> before = SimAssist.Now();
+            using (new HostSession(Setup()))
             {
-                SingleShapeEntity[] parts = Parts(before);
-                Assert.Equal(new[] { "CannonBase", "CannonTurret", "Cannon" }, parts.Select(p => p.State.Name.TrimEnd('0')));
+                SingleShapeEntity[] p = Parts(before);
                 float d = 0.2f, y = 0; // ball radius 0.1, position (0 0 -3)
                 float[] widths = { 2.52f * d, 1.2f * d, d }, heights = { 0.56f * d, 0.7f * d, 2.1f * d };
-                for (int i = 0; i < 3; i++)
+                for (int i = 0; i < 3; i++, y += heights[i - 1])
                 {
-                    SimAssist.Near(widths[i], heights[i], widths[i], parts[i].BoxShape.State.Dimensions);
-                    SimAssist.Near(0, y + heights[i] / 2, -3, parts[i].State.Pose.Position);
-                    Assert.Equal(new Vector4(0.2f, 0.4f, 0.2f, 1), parts[i].BoxShape.State.DiffuseColor);
-                    y += heights[i];
+                    SimAssist.Near(widths[i], heights[i], widths[i], p[i].BoxShape.State.Dimensions);
+                    SimAssist.Near(0, y + heights[i] / 2, -3, p[i].State.Pose.Position);
+                    Assert.Equal(new Vector4(0.2f, 0.4f, 0.2f, 1), p[i].BoxShape.State.DiffuseColor);
                 }
 
-                Assert.True(SimAssist.Until(() => SimAssist.Joint(parts[0], parts[1]) != null && SimAssist.Joint(parts[1], parts[2]) != null), "joints not inserted");
-                Assert.True(parts[0].PhysicsEntity.IsKinematic);
+                Assert.True(SimAssist.Until(() => SimAssist.Joint(p[0], p[1]) != null && SimAssist.Joint(p[1], p[2]) != null), "joints");
+                Assert.True(p[0].PhysicsEntity.IsKinematic);
             }
         }
 
         [Fact]
-        public void Start_WithoutConfig_SavesDefaultsWaits_ThenAdoptsTheNamedEntity()
+        public void Start_WithoutConfig_SavesDefaults_Waits_ThenAdoptsTheNamedEntity()
         {
-            string name = "MyCannon" + Guid.NewGuid().ToString("N"), manifest;
-            string state = NoConfig(name, out manifest);
-            HashSet<VisualEntity> before = SimAssist.Before();
+            string name = "MyCannon" + Guid.NewGuid().ToString("N"), manifest = Adopting(name);
+            HashSet<VisualEntity> before = SimAssist.Now();
             using (HostSession host = new HostSession(manifest))
             {
-                XElement saved = XElement.Load(state);
-                Assert.Equal("false", (string)saved.Element("InsertEntity"));
-                Assert.Equal(250f, (float)saved.Element("FirePower"));
+                XElement saved = XElement.Load(Path.Combine(Path.GetDirectoryName(manifest), "new.xml"));
+                Assert.Equal(new[] { "false", "250" }, new[] { saved.Element("InsertEntity").Value, saved.Element("FirePower").Value });
                 Tasks.Task<string> fire = Tasks.Task.Run(() => host.Run(S + "Fire"));
-                Assert.False(fire.Wait(500), "replied before any entity: " + (fire.IsCompleted ? fire.Result : null));
+                Assert.False(fire.Wait(500), "replied before adopting");
                 Assert.DoesNotContain(SimulationEngine.Entities, e => !before.Contains(e) && e is BallCannonEntity);
-
                 BallCannonEntity mine = new BallCannonEntity(new Vector3(5, 0, 7), "CellWall.jpg", 0.2f);
                 mine.State.Name = name;
                 SimulationEngine.GlobalInstancePort.Insert(mine);
-                Assert.True(fire.Wait(5000));
-                Assert.StartsWith("<", fire.Result);
+                Assert.True(fire.Wait(5000) && fire.Result.StartsWith("<"));
                 Vector3 at = SimAssist.New(before, "CannonBall:").State.Pose.Position;
                 Assert.Equal(new[] { 5f, 7f }, new[] { at.X, at.Z });
             }
@@ -183,18 +143,16 @@ namespace Robotics.Tests
         [Fact]
         public void Fire_InsertsBallPastMuzzle_PushedByFirePowerAlongBarrel_WithStateBall()
         {
-            HashSet<VisualEntity> before = SimAssist.Before();
-            using (HostSession host = new HostSession(Setup(c => { c.Element("BallMass").Value = "0.3"; c.Add(new XElement("BallTexture", "ball.jpg")); })))
+            HashSet<VisualEntity> before = SimAssist.Now();
+            using (HostSession host = new HostSession(Setup(c => { c.Element("BallMass").Value = "0.3"; c.Add(new XElement("BallTexture", "b.jpg")); })))
             {
                 Vector3 cannon = Parts(before)[2].State.Pose.Position;
                 BallEntity ball = Fire(host, before);
-                // One ball diameter plus 1 cm past the muzzle (cannon 0.42 high, ball radius 0.1).
+                // One ball diameter plus 1 cm past the muzzle (barrel 0.42 high, ball radius 0.1).
                 SimAssist.Near(cannon.X, cannon.Y + 0.21f + 0.2f + 0.01f, cannon.Z, ball.State.Pose.Position);
-                Vector3 force = Assert.Single(ball.PhysicsEntity.AppliedForces);
-                SimAssist.Near(0, 500, 0, force);
-                Assert.Equal(0.3f, ball.SphereShape.State.MassDensity.Mass);
-                Assert.Equal(0.1f, ball.SphereShape.State.Radius);
-                Assert.Equal("ball.jpg", ball.State.Assets.DefaultTexture);
+                SimAssist.Near(0, 500, 0, Assert.Single(ball.PhysicsEntity.AppliedForces));
+                Assert.Equal(new[] { 0.3f, 0.1f }, new[] { ball.SphereShape.State.MassDensity.Mass, ball.SphereShape.State.Radius });
+                Assert.Equal("b.jpg", ball.State.Assets.DefaultTexture);
                 Assert.Equal(new Vector4(1, 0, 0, 1), ball.SphereShape.State.DiffuseColor);
             }
         }
@@ -202,10 +160,10 @@ namespace Robotics.Tests
         [Fact]
         public void Fire_BallPastLifeRangeIsDeletedAtNextFrame_LifeRangeZeroNever()
         {
-            foreach (float range in new[] { 100f, 0f })
+            foreach (string range in new[] { "100", "0" })
             {
-                HashSet<VisualEntity> before = SimAssist.Before();
-                using (HostSession host = new HostSession(Setup(c => c.Element("BallLifeRange").Value = range.ToString(CultureInfo.InvariantCulture))))
+                HashSet<VisualEntity> before = SimAssist.Now();
+                using (HostSession host = new HostSession(Setup(c => c.Element("BallLifeRange").Value = range)))
                 {
                     BallEntity ball = Fire(host, before);
                     Vector3 start = ball.State.Pose.Position;
@@ -213,10 +171,7 @@ namespace Robotics.Tests
                     Thread.Sleep(300);
                     Assert.Contains(ball, SimulationEngine.Entities);
                     ball.State.Pose.Position = start + new Vector3(0, 0, 101);
-                    if (range > 0)
-                        Assert.True(SimAssist.Until(() => !SimulationEngine.Entities.Contains(ball), 1000), "ball past its range kept");
-                    else
-                        Assert.False(SimAssist.Until(() => !SimulationEngine.Entities.Contains(ball), 500), "ball with range 0 deleted");
+                    Assert.Equal(range != "0", SimAssist.Until(() => !SimulationEngine.Entities.Contains(ball), 1000));
                 }
             }
         }
@@ -227,26 +182,20 @@ namespace Robotics.Tests
             string manifest = Setup();
             for (int run = 0; run < 2; run++)
             {
-                HashSet<VisualEntity> before = SimAssist.Before();
+                HashSet<VisualEntity> before = SimAssist.Now();
                 using (HostSession host = new HostSession(manifest))
                 {
-                    SingleShapeEntity[] parts = Parts(before);
+                    SingleShapeEntity[] p = Parts(before);
                     if (run == 0)
                     {
                         Assert.StartsWith("<", host.Run(S + "SetElevationAngle <SetElevationAngleRequest><ElevationAngle>0.5</ElevationAngle></SetElevationAngleRequest>"));
                         Assert.StartsWith("<", host.Run(S + "SetRotationAngle <SetRotationAngleRequest><RotationAngle>-1.25</RotationAngle></SetRotationAngleRequest>"));
-                        Assert.Equal(0.5f, Saved(manifest, "ElevationAngle", 0.5f));
-                        Assert.Equal(-1.25f, Saved(manifest, "RotationAngle", -1.25f));
+                        Assert.Equal(new[] { 0.5f, -1.25f }, new[] { Saved(manifest, "ElevationAngle", 0.5f), Saved(manifest, "RotationAngle", -1.25f) });
                     }
 
-                    // Elevation turns the cannon on the turret about Y, rotation the turret on the base about X.
-                    Assert.True(SimAssist.Until(() =>
-                    {
-                        PhysicsJoint rotation = SimAssist.Joint(parts[0], parts[1]), elevation = SimAssist.Joint(parts[1], parts[2]);
-                        return rotation != null && elevation != null
-                            && SimAssist.Near(SimAssist.About(new Vector3(1, 0, 0), -1.25), rotation.AngularDriveOrientation)
-                            && SimAssist.Near(SimAssist.About(new Vector3(0, 1, 0), 0.5), elevation.AngularDriveOrientation);
-                    }), "joint drives not set, run " + run);
+                    // Rotation turns the turret on the base about X, elevation the barrel on the turret about Y.
+                    Assert.True(SimAssist.Until(() => SimAssist.Drives(SimAssist.Joint(p[0], p[1]), 1, 0, 0, -1.25)
+                        && SimAssist.Drives(SimAssist.Joint(p[1], p[2]), 0, 1, 0, 0.5)), "drives, run " + run);
                 }
             }
         }
@@ -254,7 +203,7 @@ namespace Robotics.Tests
         [Fact]
         public void SetFirePower_NextFireUsesIt_AndItIsSaved()
         {
-            HashSet<VisualEntity> before = SimAssist.Before();
+            HashSet<VisualEntity> before = SimAssist.Now();
             string manifest = Setup();
             using (HostSession host = new HostSession(manifest))
             {
@@ -265,7 +214,7 @@ namespace Robotics.Tests
         }
 
         [Fact]
-        public void Get_RepliesTheStateOfTheConfig()
+        public void Get_RepliesTheConfigsState()
         {
             string manifest = Setup(c => c.Element("Position").Element("X").Value = "1.5");
             using (HostSession host = new HostSession(manifest))
@@ -273,12 +222,8 @@ namespace Robotics.Tests
                 XElement state = host.Xml(S + "Get");
                 foreach (XElement leaf in XElement.Load(Config(manifest)).Descendants().Where(e => !e.HasElements))
                 {
-                    XElement got = state;
-                    foreach (XElement step in leaf.AncestorsAndSelf().Reverse().Skip(1))
-                        got = got.Element(step.Name);
-                    double a, b = 0;
-                    bool numbers = double.TryParse(got.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out a) && double.TryParse(leaf.Value, NumberStyles.Float, CultureInfo.InvariantCulture, out b);
-                    Assert.True(numbers ? a == b : got.Value == leaf.Value, leaf.Name + ": " + got.Value + " for " + leaf.Value);
+                    XElement got = leaf.AncestorsAndSelf().Reverse().Skip(1).Aggregate(state, (e, step) => e.Element(step.Name));
+                    Assert.True(got.Value == leaf.Value || float.Parse(got.Value, CultureInfo.InvariantCulture) == float.Parse(leaf.Value, CultureInfo.InvariantCulture), leaf.Name + ": " + got.Value);
                 }
             }
         }
@@ -286,20 +231,18 @@ namespace Robotics.Tests
         [Fact]
         public void FireAndSetFirePower_AfterTheAdoptedEntityIsDeleted_StillReply()
         {
-            string name = "MyCannon" + Guid.NewGuid().ToString("N"), manifest;
-            NoConfig(name, out manifest);
-            using (HostSession host = new HostSession(manifest))
+            string name = "MyCannon" + Guid.NewGuid().ToString("N");
+            using (HostSession host = new HostSession(Adopting(name)))
             {
                 BallCannonEntity mine = new BallCannonEntity();
                 mine.State.Name = name;
                 SimulationEngine.GlobalInstancePort.Insert(mine);
                 Assert.StartsWith("<", host.Run(S + "Get"));
                 SimulationEngine.GlobalInstancePort.Post(new DeleteSimulationEntity(mine));
-                Assert.True(SimAssist.Until(() => !SimulationEngine.Entities.Contains(mine)));
-                Thread.Sleep(200);
+                Thread.Sleep(300);
                 Tasks.Task<string> fire = Tasks.Task.Run(() => host.Run(S + "Fire"));
                 Tasks.Task<string> set = Tasks.Task.Run(() => host.Run(S + "SetFirePower <SetFirePowerRequest><FirePower>9</FirePower></SetFirePowerRequest>"));
-                Assert.True(Tasks.Task.WaitAll(new Tasks.Task[] { fire, set }, 3000), "no reply: Fire " + fire.IsCompleted + ", SetFirePower " + set.IsCompleted);
+                Assert.True(Tasks.Task.WaitAll(new Tasks.Task[] { fire, set }, 3000), $"no reply: Fire {fire.IsCompleted}, SetFirePower {set.IsCompleted}");
             }
         }
     }

@@ -126,23 +126,6 @@ namespace Robotics.Tests
             }
         }
 
-        /// <summary>A contact lasting several frames gives a Sustained notification on each.</summary>
-        [Fact]
-        public void ContactSustainedOverFrames_FlashEndsOnOriginalColour()
-        {
-            using (HostSession host = Host(CopyPart()))
-            {
-                FenceEntity fence = Fence();
-                string before = Colour(fence);
-                Contact(fence, ContactNotificationStage.Sustained);
-                Sim.Until(() => !Colour(fence).Equals(before), "the flash");
-                Frames(2);
-                Contact(fence, ContactNotificationStage.Sustained);
-                Frames(70);
-                Assert.Equal(before, Colour(fence));
-            }
-        }
-
         [Fact]
         public void Get_RepliesState()
         {

@@ -35,11 +35,15 @@ namespace Microsoft.Dss.Hosting
                     host.Load(arg.Substring(3));
             }
 
-            string command;
-            while ((command = Console.ReadLine()) != null)
+            // A reader of its own: Console.ReadLine would hold back the notifications printed meanwhile.
+            using (StreamReader input = new StreamReader(Console.OpenStandardInput()))
             {
-                if (command.Trim().Length > 0)
-                    host.Execute(command);
+                string command;
+                while ((command = input.ReadLine()) != null)
+                {
+                    if (command.Trim().Length > 0)
+                        host.Execute(command);
+                }
             }
 
             host.DropAll();
@@ -154,6 +158,9 @@ namespace Microsoft.Dss.Hosting
             DsspServiceBase[] services = ServiceDirectory.Services;
             for (int i = services.Length - 1; i >= 0; i--)
             {
+                // A service may have dropped another on its way out.
+                if (Array.IndexOf(ServiceDirectory.Services, services[i]) < 0)
+                    continue;
                 DsspDefaultDrop drop = new DsspDefaultDrop();
                 services[i].MainPort.PostUnknownType(drop);
                 Dispatcher.Receive(drop.ResponsePort, TimeSpan.FromSeconds(10));

@@ -67,14 +67,20 @@ namespace Robotics.Tests
             Assert.Equal(Enumerable.Repeat(expected, whole.Count), whole);
         }
 
+        /// <summary>Alpha (first by name) at 1 degree on every axis, SystemV140 at 2.</summary>
+        private static void TwoSystems()
+        {
+            Systems.Make("Alpha", "SystemV140");
+            VirtualSystem.SetJointAngles("Alpha", new double[] { 1, 1, 1, 1, 1, 1 });
+            VirtualSystem.SetJointAngles("SystemV140", new double[] { 2, 2, 2, 2, 2, 2 });
+        }
+
         [Fact]
         public void Connect_BindsNamedSystemWithRob1()
         {
-            Systems.Make("Alpha", "SystemV140");
+            TwoSystems();
             using (HostSession host = new HostSession(Manifest))
             {
-                VirtualSystem.SetJointAngles("Alpha", new double[] { 1, 1, 1, 1, 1, 1 });
-                VirtualSystem.SetJointAngles("SystemV140", new double[] { 2, 2, 2, 2, 2, 2 });
                 Assert.StartsWith("<", ConnectTo(host, "SystemV140"));
                 XElement state = host.Xml("/quarilia Get");
                 Assert.Equal("SystemV140", (string)state.Element("SystemName"));
@@ -87,11 +93,9 @@ namespace Robotics.Tests
         [Fact]
         public void Connect_UnknownSystemFaults_NoNameTakesFirstSystem()
         {
-            Systems.Make("Alpha", "SystemV140");
+            TwoSystems();
             using (HostSession host = new HostSession(Manifest))
             {
-                VirtualSystem.SetJointAngles("Alpha", new double[] { 1, 1, 1, 1, 1, 1 });
-                VirtualSystem.SetJointAngles("SystemV140", new double[] { 2, 2, 2, 2, 2, 2 });
                 Assert.StartsWith("Fault:", ConnectTo(host, "NoSuchSystem"));
                 Assert.StartsWith("<", ConnectTo(host, null));
                 Assert.StartsWith("<", host.Run("/quarilia Subscribe"));

@@ -57,7 +57,7 @@ public class SimulatedArmTests
         using var host = new HostSession(Setup(c => c.Element("Position").Element("X").Value = "2"));
         VisualEntity arm = Arm(before, RobotModel.IRB140, 2);
         Assert.Matches(@"^ABB6Arm: \{[0-9a-f-]{36}\}$", arm.State.Name);
-        Assert.True(SimAssist.Until(() => Follows(arm, new double[6])), "joints not inserted");
+        Assert.True(Sim.Within(() => Follows(arm, new double[6])), "joints not inserted");
         Assert.Equal(new[] { "J1", "J2", "J3", "J4", "J5", "J6" }, Enumerable.Range(1, 6).Select(n => SimAssist.Joint(arm.Children[n - 1], arm.Children[n]).State.Name));
     }
 
@@ -91,7 +91,7 @@ public class SimulatedArmTests
         SimulationEngine.GlobalInstancePort.Insert(mine);
         Assert.True(connect.Wait(5000) && connect.Result.StartsWith("<"));
         VirtualSystem.SetJointAngles("SystemV140", Degrees);
-        Assert.True(SimAssist.Until(() => Follows(mine, Degrees)), "adopted arm not driven");
+        Assert.True(Sim.Within(() => Follows(mine, Degrees)), "adopted arm not driven");
     }
 
     [Fact]
@@ -113,7 +113,7 @@ public class SimulatedArmTests
         VisualEntity arm = SimAssist.New(before, "ABB6Arm: ");
         VirtualSystem.SetJointAngles("SystemV140", Degrees);
         Assert.StartsWith("<", host.Run(string.Format(Connect, "SystemV140")));
-        Assert.True(SimAssist.Until(() => Follows(arm, Degrees)), "joint drives not set");
+        Assert.True(Sim.Within(() => Follows(arm, Degrees)), "joint drives not set");
     }
 
     [Fact]
@@ -135,9 +135,9 @@ public class SimulatedArmTests
         VisualEntity arm = SimAssist.New(before, "ABB6Arm: ");
         VirtualSystem.SetJointAngles("SystemV140", Degrees);
         Assert.StartsWith("<", host.Run(string.Format(Connect, "SystemV140")));
-        Assert.True(SimAssist.Until(() => Follows(arm, Degrees)));
+        Assert.True(Sim.Within(() => Follows(arm, Degrees)));
         Assert.StartsWith("<", host.Run(A + "DsspDefaultDrop"));
-        Assert.True(SimAssist.Until(() => host.Run("/quarilia Get").StartsWith("Error:")), "joint stream not dropped");
+        Assert.True(Sim.Within(() => host.Run("/quarilia Get").StartsWith("Error:")), "joint stream not dropped");
         VirtualSystem.SetJointAngles("SystemV140", new double[] { 9, 9, 9, 9, 9, 9 });
         Thread.Sleep(500);
         Assert.True(Follows(arm, Degrees), "the arm still follows the stream");

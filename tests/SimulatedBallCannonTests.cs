@@ -26,20 +26,12 @@ internal static class SimAssist
         return Path.Combine(dir, "m.xml");
     }
 
-    public static bool Until(Func<bool> condition, int ms = 5000)
-    {
-        for (DateTime end = DateTime.UtcNow.AddMilliseconds(ms); DateTime.UtcNow < end; Thread.Sleep(20))
-            if (condition())
-                return true;
-        return condition();
-    }
-
     public static HashSet<VisualEntity> Now() => new HashSet<VisualEntity>(SimulationEngine.Entities);
 
     public static VisualEntity New(HashSet<VisualEntity> before, string prefix)
     {
         VisualEntity e = null;
-        Assert.True(Until(() => (e = SimulationEngine.Entities.FirstOrDefault(x => !before.Contains(x) && (x.State.Name ?? "").StartsWith(prefix))) != null), "no " + prefix);
+        Assert.True(Sim.Within(() => (e = SimulationEngine.Entities.FirstOrDefault(x => !before.Contains(x) && (x.State.Name ?? "").StartsWith(prefix))) != null), "no " + prefix);
         return e;
     }
 
@@ -77,7 +69,7 @@ public class SimulatedBallCannonTests
     static float Saved(string manifest, string member, float value)
     {
         float saved = float.NaN;
-        SimAssist.Until(() => { try { saved = (float)Load(manifest).Element(member); } catch (System.Xml.XmlException) { } return saved == value; }, 2000);
+        Sim.Within(() => { try { saved = (float)Load(manifest).Element(member); } catch (System.Xml.XmlException) { } return saved == value; }, 2000);
         return saved;
     }
 
@@ -88,7 +80,7 @@ public class SimulatedBallCannonTests
     {
         Assert.StartsWith("<", host.Run(S + "Fire"));
         BallEntity ball = (BallEntity)SimAssist.New(before, "CannonBall:");
-        Assert.True(SimAssist.Until(() => ball.PhysicsEntity != null && ball.PhysicsEntity.AppliedForces.Length > 0), "no force");
+        Assert.True(Sim.Within(() => ball.PhysicsEntity != null && ball.PhysicsEntity.AppliedForces.Length > 0), "no force");
         return ball;
     }
 
@@ -107,7 +99,7 @@ public class SimulatedBallCannonTests
             Assert.Equal(new Vector4(0.2f, 0.4f, 0.2f, 1), p[i].BoxShape.State.DiffuseColor);
         }
 
-        Assert.True(SimAssist.Until(() => SimAssist.Joint(p[0], p[1]) != null && SimAssist.Joint(p[1], p[2]) != null), "joints");
+        Assert.True(Sim.Within(() => SimAssist.Joint(p[0], p[1]) != null && SimAssist.Joint(p[1], p[2]) != null), "joints");
         Assert.True(p[0].PhysicsEntity.IsKinematic);
     }
 
@@ -157,7 +149,7 @@ public class SimulatedBallCannonTests
             Thread.Sleep(300);
             Assert.Contains(ball, SimulationEngine.Entities);
             ball.State.Pose.Position = start + new Vector3(0, 0, 101);
-            Assert.Equal(range != "0", SimAssist.Until(() => !SimulationEngine.Entities.Contains(ball), 1000));
+            Assert.Equal(range != "0", Sim.Within(() => !SimulationEngine.Entities.Contains(ball), 1000));
         }
     }
 
@@ -178,7 +170,7 @@ public class SimulatedBallCannonTests
             }
 
             // Rotation turns the turret on the base about X, elevation the barrel on the turret about Y.
-            Assert.True(SimAssist.Until(() => SimAssist.Drives(SimAssist.Joint(p[0], p[1]), 1, 0, 0, -1.25)
+            Assert.True(Sim.Within(() => SimAssist.Drives(SimAssist.Joint(p[0], p[1]), 1, 0, 0, -1.25)
                 && SimAssist.Drives(SimAssist.Joint(p[1], p[2]), 0, 1, 0, 0.5)), "drives, run " + run);
         }
     }

@@ -15,17 +15,26 @@ namespace Robotics.Tests
     /// <summary>Waiting on the simulation; manifests in new folders.</summary>
     internal static class Sim
     {
+        /// <summary>Whether the condition holds within the time.</summary>
+        public static bool Within(Func<bool> condition, int milliseconds = 5000)
+        {
+            for (DateTime end = DateTime.UtcNow.AddMilliseconds(milliseconds); DateTime.UtcNow < end; Thread.Sleep(10))
+            {
+                if (condition())
+                    return true;
+            }
+
+            return condition();
+        }
+
         public static void Until(Func<bool> condition, string what)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(5);
-            for (; !condition(); Thread.Sleep(10))
-                Assert.True(DateTime.UtcNow < end, "timed out waiting for " + what);
+            Assert.True(Within(condition), "timed out waiting for " + what);
         }
 
         public static void Eventually(string expected, Func<string> actual)
         {
-            DateTime end = DateTime.UtcNow.AddSeconds(5);
-            for (; actual() != expected && DateTime.UtcNow < end; Thread.Sleep(10)) { }
+            Within(() => actual() == expected);
             Assert.Equal(expected, actual());
         }
 

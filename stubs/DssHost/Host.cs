@@ -126,8 +126,9 @@ namespace Microsoft.Dss.Hosting
                 type.GetProperty("Body").SetValue(op, DataXml.Read(bodyType, body), null);
             else if (op.BodyObject == null)
                 type.GetProperty("Body").SetValue(op, Activator.CreateInstance(bodyType), null);
-            if (op is ISubscribe)
-                type.GetProperty("NotificationPort").SetValue(op, new PrintingPort(_print, NotificationOperation(type)), null);
+            ISubscribe subscribe = op as ISubscribe;
+            if (subscribe != null)
+                subscribe.NotificationPort = new PrintingPort(_print, NotificationOperation(type));
             service.MainPort.PostUnknownType(op);
 
             object response = Dispatcher.Receive((IPortSet)op.ResponsePortObject, TimeSpan.FromSeconds(60));

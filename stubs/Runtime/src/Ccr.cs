@@ -44,11 +44,6 @@ namespace Microsoft.Ccr.Core
         private readonly List<Receiver<T>> _receivers = new List<Receiver<T>>();
         private readonly List<Action> _watchers = new List<Action>();
 
-        public int ItemCount
-        {
-            get { lock (this) return _items.Count; }
-        }
-
         public virtual void Post(T item)
         {
             List<Action> watchers;
@@ -323,7 +318,7 @@ namespace Microsoft.Ccr.Core
     /// </summary>
     public class Interleave : ReceiverTask
     {
-        private readonly List<ReceiverTask> _all = new List<ReceiverTask>();
+        private readonly Dictionary<ReceiverTask, Kind> _kinds = new Dictionary<ReceiverTask, Kind>();
         private readonly Queue<Pending> _pending = new Queue<Pending>();
         private int _running;
         private bool _exclusive;
@@ -332,7 +327,12 @@ namespace Microsoft.Ccr.Core
 
         public Interleave(TeardownReceiverGroup teardown, ExclusiveReceiverGroup exclusive, ConcurrentReceiverGroup concurrent)
         {
-            Add(teardown, exclusive, concurrent);
+            foreach (ReceiverTask r in teardown.Receivers)
+                Add(r, Kind.Teardown);
+            foreach (ReceiverTask r in exclusive.Receivers)
+                Add(r, Kind.Exclusive);
+            foreach (ReceiverTask r in concurrent.Receivers)
+                Add(r, Kind.Concurrent);
         }
 
         private enum Kind
@@ -345,25 +345,8 @@ namespace Microsoft.Ccr.Core
         /// <summary>Adds the receivers of another interleave to this one.</summary>
         public void CombineWith(Interleave other)
         {
-            foreach (ReceiverTask receiver in other._all)
-                Add(receiver, other.KindOf(receiver));
-        }
-
-        private readonly Dictionary<ReceiverTask, Kind> _kinds = new Dictionary<ReceiverTask, Kind>();
-
-        private Kind KindOf(ReceiverTask receiver)
-        {
-            return _kinds[receiver];
-        }
-
-        internal void Add(TeardownReceiverGroup teardown, ExclusiveReceiverGroup exclusive, ConcurrentReceiverGroup concurrent)
-        {
-            foreach (ReceiverTask r in teardown.Receivers)
-                Add(r, Kind.Teardown);
-            foreach (ReceiverTask r in exclusive.Receivers)
-                Add(r, Kind.Exclusive);
-            foreach (ReceiverTask r in concurrent.Receivers)
-                Add(r, Kind.Concurrent);
+            foreach (KeyValuePair<ReceiverTask, Kind> pair in other._kinds)
+                Add(pair.Key, pair.Value);
         }
 
         private void Add(ReceiverTask receiver, Kind kind)
@@ -371,7 +354,6 @@ namespace Microsoft.Ccr.Core
             bool armed;
             lock (this)
             {
-                _all.Add(receiver);
                 _kinds[receiver] = kind;
                 armed = _armed;
             }
@@ -397,22 +379,27 @@ namespace Microsoft.Ccr.Core
 
         internal override void Arm(Dispatch dispatch)
         {
-            ReceiverTask[] all;
+            KeyValuePair<ReceiverTask, Kind>[] all;
             lock (this)
             {
                 _armed = true;
-                all = _all.ToArray();
+                all = new List<KeyValuePair<ReceiverTask, Kind>>(_kinds).ToArray();
             }
 
-            foreach (ReceiverTask receiver in all)
-                ArmOne(receiver, _kinds[receiver]);
+            foreach (KeyValuePair<ReceiverTask, Kind> pair in all)
+                ArmOne(pair.Key, pair.Value);
         }
 
         internal override void Disarm()
         {
+            List<ReceiverTask> all;
             lock (this)
+            {
                 _ended = true;
-            foreach (ReceiverTask receiver in _all.ToArray())
+                all = new List<ReceiverTask>(_kinds.Keys);
+            }
+
+            foreach (ReceiverTask receiver in all)
                 receiver.Disarm();
         }
 
@@ -519,11 +506,6 @@ namespace Microsoft.Ccr.Core
             return new Receiver<T>(persist, port, null, handler);
         }
 
-        public static Choice Choice(params ReceiverTask[] branches)
-        {
-            return new Choice(branches);
-        }
-
         public static Choice Choice<T0, T1>(PortSet<T0, T1> portSet, Handler<T0> handler0, Handler<T1> handler1)
         {
             return new Choice(Receive(false, portSet.P0, handler0), Receive(false, portSet.P1, handler1));
@@ -613,17 +595,7 @@ namespace Microsoft.Ccr.Core
         {
             try
             {
-                IEnumerator<ITask> iterator = work();
-                if (iterator == null)
-                    return;
-                using (iterator)
-                {
-                    while (iterator.MoveNext())
-                    {
-                        if (iterator.Current != null)
-                            Wait(iterator.Current, item);
-                    }
-                }
+                Iterate(work(), item);
             }
             catch (Exception e)
             {
@@ -653,7 +625,12 @@ namespace Microsoft.Ccr.Core
             }
 
             receiver.Disarm();
-            IEnumerator<ITask> iterator = fired();
+            Iterate(fired(), owner);
+        }
+
+        /// <summary>Runs an iterator to its end, waiting for each task it yields.</summary>
+        private static void Iterate(IEnumerator<ITask> iterator, object owner)
+        {
             if (iterator == null)
                 return;
             using (iterator)

@@ -273,28 +273,10 @@ namespace Microsoft.Dss.ServiceModel.Dssp
         }
     }
 
-    public class Submit<TBody, TResponse> : DsspOperation<TBody, TResponse>
-        where TResponse : IPort, new()
-    {
-        public Submit()
-        {
-        }
-
-        public Submit(TBody body)
-            : base(body)
-        {
-        }
-
-        public Submit(TBody body, TResponse responsePort)
-            : base(body, responsePort)
-        {
-        }
-    }
-
     /// <summary>An operation that carries a port for the notifications of a subscription.</summary>
     public interface ISubscribe
     {
-        IPort NotificationPortObject { get; }
+        IPort NotificationPort { get; set; }
     }
 
     public class Subscribe<TBody, TResponse> : DsspOperation<TBody, TResponse>, ISubscribe
@@ -334,11 +316,6 @@ namespace Microsoft.Dss.ServiceModel.Dssp
                 if (request != null && value != null)
                     request.Subscriber = Microsoft.Dss.Core.ServiceDirectory.Register(value);
             }
-        }
-
-        IPort ISubscribe.NotificationPortObject
-        {
-            get { return _notificationPort; }
         }
     }
 
@@ -414,12 +391,6 @@ namespace Microsoft.Dss.ServiceModel.Dssp
     public class DefaultDeleteResponseType
     {
         public static readonly DefaultDeleteResponseType Instance = new DefaultDeleteResponseType();
-    }
-
-    [DataContract]
-    public class DefaultSubmitResponseType
-    {
-        public static readonly DefaultSubmitResponseType Instance = new DefaultSubmitResponseType();
     }
 
     [DataContract]

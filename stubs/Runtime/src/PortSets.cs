@@ -44,20 +44,7 @@ namespace Microsoft.Ccr.Core
 
             return false;
         }
-
-        public T Test<T>()
-        {
-            foreach (IPort port in _ports)
-            {
-                Port<T> typed = port as Port<T>;
-                if (typed != null)
-                    return typed.Test();
-            }
-
-            return default(T);
-        }
     }
-
 
     public class PortSet<T0, T1> : PortSet
     {

@@ -82,12 +82,10 @@ namespace Microsoft.Dss.Services.SubscriptionManager
 
     public class SubscriptionManagerPort : PortSet<InsertSubscription, Submit>
     {
-        private readonly object _manager;
-
         /// <summary>Every port is its own manager.</summary>
         public SubscriptionManagerPort()
         {
-            _manager = new Manager(this);
+            new Manager(this);
         }
 
         private class Manager

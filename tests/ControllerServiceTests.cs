@@ -3,6 +3,8 @@ namespace Robotics.Tests
     using System.IO;
     using System.Linq;
     using System.Xml.Linq;
+    using System.Xml.Serialization;
+    using DRAVEVIO.Robotics.ACPM;
     using DRAVEVIO.Robotics.Controllers.Discovery;
     using Xunit;
 
@@ -81,6 +83,7 @@ namespace Robotics.Tests
             {
                 foreach (XElement state in new[] { host.Xml("/tallador Get"), host.Xml("/tallador HttpGet").Element("State") })
                     Assert.Equal(new[] { "false", "Unknown" }, new[] { V(state, "Connected"), V(state, "SystemName") });
+                Assert.Equal("Unknown", V(host.Xml("/tallador GetSystemInfo"), "Name"));
             }
         }
 
@@ -97,6 +100,30 @@ namespace Robotics.Tests
                 Assert.Equal("Other", V(state, "SystemName"));
                 Assert.Equal(Path.Combine(folder, "Other"), V(state, "Path"));
             }
+        }
+
+        [Fact]
+        public void Get_FindsTheConfiguredSystemOnceItIsThere()
+        {
+            string folder = Systems.Make("AAA");
+            string manifest = Path.Combine(folder, "tallador.manifest.xml");
+            File.WriteAllText(manifest, "<Manifest><Service contract=\"http://schemas.dravevio.com/robotics/acpm/tallador.html\"><Partner name=\"StateService\" service=\"state.xml\" /></Service></Manifest>");
+            File.WriteAllText(Path.Combine(folder, "state.xml"), "<ControllerState><SystemName>Other</SystemName></ControllerState>");
+            using (HostSession host = new HostSession(manifest))
+            {
+                Assert.Equal(new[] { "false", "Unknown" }, new[] { "Connected", "SystemName" }.Select(n => V(host.Xml("/tallador Get"), n)));
+                Systems.Make("AAA", "Other");
+                Assert.Equal("Other", V(host.Xml("/tallador Get"), "SystemName"));
+            }
+        }
+
+        [Fact]
+        public void SignalValue_RawSerializesAsXml()
+        {
+            XmlSerializer serializer = new XmlSerializer(typeof(GroupSignalValue));
+            StringWriter text = new StringWriter();
+            serializer.Serialize(text, new GroupSignalValue(5, "G"));
+            Assert.Equal(5, ((GroupSignalValue)serializer.Deserialize(new StringReader(text.ToString()))).Raw);
         }
 
         [Fact]

@@ -108,11 +108,15 @@ namespace DRAVEVIO.Robotics.ACPM
             ControllerState state = this.UpdateState();
 
             SystemInfo info = new SystemInfo();
-            // Reads _targetController directly. If no controller was found, it is null here and
-            // this line throws.
-            info.Id = this._targetController.SystemId.ToString();
-            info.Name = this._targetController.SystemName;
-            info.IPAddress = String.Format("{0}", this._targetController.IPAddress);
+            // With no controller found, the reply holds the default state's system name only.
+            if (this._targetController != null)
+            {
+                info.Id = this._targetController.SystemId.ToString();
+                info.Name = this._targetController.SystemName;
+                info.IPAddress = String.Format("{0}", this._targetController.IPAddress);
+            }
+            else
+                info.Name = state.SystemName;
 
             getSystemInfo.ResponsePort.Post(info);
             yield break;
@@ -281,8 +285,8 @@ namespace DRAVEVIO.Robotics.ACPM
             this.LogInfo(name + " started");
             ControllerInfo info = null;
             // Up to four attempts, pausing 200 ms after each attempt that returns null. An attempt
-            // that throws is swallowed and retried at once without the pause. After four misses
-            // the result is null and the caller falls back to the default state.
+            // that throws is logged and retried at once without the pause. After four misses the
+            // result is null and the caller falls back to the default state.
             for (int i = 0; i < 4; ++i)
             {
                 try
@@ -302,8 +306,9 @@ namespace DRAVEVIO.Robotics.ACPM
 
                     Thread.Sleep(200);
                 }
-                catch
+                catch (Exception e)
                 {
+                    this.LogError(name + " threw: " + e.Message);
                 }
             }
 
@@ -498,12 +503,11 @@ namespace DRAVEVIO.Robotics.ACPM
             // controller stays cached for later calls.
             try
             {
-                // _state is replaced here, not merged. After the first call, the SystemName from
-                // the initial configuration is gone, so it is no longer available if discovery has
-                // to run again.
-                this._state = (this._targetController != null)
-                    ? this.GetCurrentState(this._targetController)
-                    : GetDefaultState();
+                // While no controller is found, the reply is the default state and _state keeps
+                // the configured SystemName, so a later discovery still looks for that system.
+                if (this._targetController == null)
+                    return GetDefaultState();
+                this._state = this.GetCurrentState(this._targetController);
             }
             catch
             {

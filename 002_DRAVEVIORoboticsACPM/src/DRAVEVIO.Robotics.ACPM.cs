@@ -26,7 +26,7 @@ namespace DRAVEVIO.Robotics.ACPM
 		{
 
 			if (string.IsNullOrEmpty(prefix))
-				throw new ArithmeticException("Invalid prefix");
+				throw new ArgumentException("Invalid prefix", "prefix");
 
 			_prefix = prefix;
 

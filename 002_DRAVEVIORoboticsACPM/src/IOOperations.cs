@@ -48,7 +48,8 @@ namespace DRAVEVIO.Robotics.ACPM
 
         public bool GetDigitalSignalValue(string name) 
         {
-            return this.GetDigitalSignal(name).IsSet;
+            using (DigitalSignal signal = this.GetDigitalSignal(name))
+                return signal.IsSet;
         }
 
         public void SetDigitalSignalValue(string name, bool value) 
@@ -68,7 +69,9 @@ namespace DRAVEVIO.Robotics.ACPM
         {
             foreach (string name in signals)
             {
-                DigitalSignal signal = this.GetDigitalSignal(name, true);
+                // Taken through the connection kept for events, so its handler keeps firing.
+                DigitalSignal signal = (DigitalSignal)GetEventController().IOSystem.GetSignal(name);
+                if (signal == null) throw new ArgumentException("Digital signal is missing", name);
 
                 if (!HasActiveSubscription(signal))
                     this.Subscribe(signal);
@@ -100,8 +103,7 @@ namespace DRAVEVIO.Robotics.ACPM
         }
 
         /// <summary>
-        /// With throwIfMissing false, an unknown name returns null. The callers that use that path
-        /// then fail when they dereference the result.
+        /// With throwIfMissing false, an unknown name returns null.
         /// </summary>
         private DigitalSignal GetDigitalSignal(string name, bool throwIfMissing)
         {
@@ -115,9 +117,12 @@ namespace DRAVEVIO.Robotics.ACPM
             }
         }
 
+        /// <summary>
+        /// An unknown name throws ArgumentException, since the getter and setter use the result.
+        /// </summary>
         private DigitalSignal GetDigitalSignal(string name)
         {
-            return this.GetDigitalSignal(name, false);
+            return this.GetDigitalSignal(name, true);
         }
 
         private string[] GetSignals(IOFilterTypes filter)

@@ -8,6 +8,7 @@ namespace DRAVEVIO.Robotics.ACPM
     public abstract class OperationImplementation
     {
         private ControllerService _service;
+        private Controller _eventController;
 
         protected OperationImplementation(ControllerService service)
         {
@@ -21,10 +22,29 @@ namespace DRAVEVIO.Robotics.ACPM
         {
             Controller controller = _service.CreateController();
             // Logs on as the default user only when another user is current, so an existing
-            // default session is reused.
-            if (controller.CurrentUser != UserInfo.DefaultUser)
-                controller.Logon(UserInfo.DefaultUser);
+            // default session is reused. A failed logon disposes the connection it was made on.
+            try
+            {
+                if (controller.CurrentUser != UserInfo.DefaultUser)
+                    controller.Logon(UserInfo.DefaultUser);
+            }
+            catch
+            {
+                controller.Dispose();
+                throw;
+            }
             return controller;
+        }
+
+        /// <summary>
+        /// The connection that event handlers are attached through. It is opened once and kept for
+        /// the life of the service, since a disposed connection raises no more events.
+        /// </summary>
+        protected Controller GetEventController()
+        {
+            if (_eventController == null)
+                _eventController = GetController();
+            return _eventController;
         }
 
         protected ControllerService Service

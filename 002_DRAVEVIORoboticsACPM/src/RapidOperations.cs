@@ -165,12 +165,13 @@ namespace DRAVEVIO.Robotics.ACPM
             using (Controller controller = GetController())
             {
                 Task t = GetDefaultTask(controller);
-                // A null module becomes an ArgumentException, but a missing variable is not
-                // checked before use.
+                // A missing module or variable becomes an ArgumentException.
                 DRAVEVIO.Robotics.Controllers.RapidDomain.Module m = t.GetModule(@ref.Module);
                 if (m == null)
                     throw new ArgumentException("Module not found");
                 RapidData r = m.GetRapidData(@ref.Name);
+                if (r == null)
+                    throw new ArgumentException("Data not found", @ref.Name);
                 RapidDataValue v = new RapidDataValue(@ref.Name, @ref.Module, r.StringValue);
                 port.Post(v);
             }
@@ -242,7 +243,8 @@ namespace DRAVEVIO.Robotics.ACPM
                     Debug.Assert(task != null, "Bad State", "Task not present");
                     Loader loader = GetLoader(task, target);
                     // Replace mode puts the file in place of what the task already holds.
-                    loader(target, RapidLoadMode.Replace);
+                    if (!loader(target, RapidLoadMode.Replace))
+                        throw new InvalidOperationException("Loading " + name + " failed");
                     // Only programs update CurrentProgram; loading a module leaves it unchanged.
                     if (target.EndsWith(".pgf", StringComparison.CurrentCultureIgnoreCase))
                         _program = name;
@@ -321,6 +323,8 @@ namespace DRAVEVIO.Robotics.ACPM
                     if (m == null)
                         throw new ArgumentException("Module not present");
                     RapidData d = m.GetRapidData(value.Name);
+                    if (d == null)
+                        throw new ArgumentException("Data not present", value.Name);
                     // The value is written as its RAPID string form; the controller parses it.
                     d.StringValue = value.Value;
                 }
@@ -347,36 +351,30 @@ namespace DRAVEVIO.Robotics.ACPM
         }
 
         /// <summary>
-        /// The handler is attached through a controller that is disposed immediately afterwards.
+        /// The handler is attached through the connection kept for events.
         /// </summary>
         public void StartSubsystem()
         {
-            using (Controller controller = GetController())
-            {
-                controller.Rapid.ExecutionStatusChanged
-                    += OnExecutionStatusChanged;
-            }
+            GetEventController().Rapid.ExecutionStatusChanged
+                += OnExecutionStatusChanged;
         }
 
         /// <summary>
-        /// Uses CreateController directly, with no default-user logon. The first missing variable
-        /// throws, leaving earlier ones subscribed.
+        /// Attaches through the connection kept for events. The first missing variable throws,
+        /// leaving earlier ones subscribed.
         /// </summary>
         public void Subscribe(RapidDataNameRef[] names)
         {
-            using (Controller controller = Service.CreateController())
+            Task task = GetDefaultTask(GetEventController());
+            foreach (RapidDataNameRef @ref in names)
             {
-                Task task = GetDefaultTask(controller);
-                foreach (RapidDataNameRef @ref in names)
-                {
-                    RapidData data = task.GetRapidData(@ref.Module, @ref.Name);
-                    if (data == null)
-                        throw new ArgumentException("Data is missing.", @ref.Name);
-                    // A null key means the reference is already subscribed, so it is skipped.
-                    string key = IsSubscriptionActive(@ref);
-                    if (key != null)
-                        Subscribe(key, @ref.Module, data);
-                }
+                RapidData data = task.GetRapidData(@ref.Module, @ref.Name);
+                if (data == null)
+                    throw new ArgumentException("Data is missing.", @ref.Name);
+                // A null key means the reference is already subscribed, so it is skipped.
+                string key = IsSubscriptionActive(@ref);
+                if (key != null)
+                    Subscribe(key, @ref.Module, data);
             }
         }
 

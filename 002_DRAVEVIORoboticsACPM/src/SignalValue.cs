@@ -1,5 +1,4 @@
 using Microsoft.Dss.Core.Attributes;
-using System.Xml.Serialization;
 
 namespace DRAVEVIO.Robotics.ACPM
 {
@@ -37,10 +36,9 @@ namespace DRAVEVIO.Robotics.ACPM
         }
 
         /// <summary>
-        /// XmlAnyElement lets Raw serialize as an arbitrary element, since its runtime type varies.
+        /// Serializes with its runtime type named, since that type varies.
         /// </summary>
         [DataMember]
-        [XmlAnyElement]
         public object Raw
         {
             get { return _raw; }

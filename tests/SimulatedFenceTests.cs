@@ -106,6 +106,8 @@ namespace Robotics.Tests
                 Assert.Equal("Notification ContactNotification: <Contact />", host.Next());
                 Assert.Equal("Notification ContactNotification: <Contact />", host.Next());
                 Sim.Until(() => !Colour(fence).Equals(before), "the flash");
+                // A contact during the flash flashes again, back to the fence's own colour.
+                Contact(fence, ContactNotificationStage.Sustained);
                 Sim.Until(() => Colour(fence).Equals(before), "the colour back");
             }
         }

@@ -163,10 +163,14 @@ namespace Microsoft.Robotics.Simulation.Engine
             }
         }
 
+        /// <summary>
+        /// A flash already past step 0 starts again at step 1, so the colour it saved is kept.
+        /// </summary>
         public void ChangeColor()
         {
             _changeColor = true;
-            _colorStep = 0;
+            if (_colorStep > 0)
+                _colorStep = 1;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 
 using System.ComponentModel;                                           // DisplayName, Description
 using System.Globalization;
+using System.Threading;
 
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core;
@@ -245,10 +246,10 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedFence
                 // and W=Alpha.
                 Vector4 color = new Vector4(_state.DiffuseColor.Red, _state.DiffuseColor.Green, _state.DiffuseColor.Blue, _state.DiffuseColor.Alpha);
                 // The counter is static, so every fence service in the process shares it, and the
-                // names run Fence1, Fence2 and so on. The invariant culture keeps the digits the
-                // same whatever the locale.
-                _entity.State.Name = "Fence" + entityCounter.ToString(CultureInfo.InvariantCulture);
-                entityCounter++;
+                // names run Fence1, Fence2 and so on; it is taken and counted on in one step, so
+                // fences started at once get names of their own. The invariant culture keeps the
+                // digits the same whatever the locale.
+                _entity.State.Name = "Fence" + (Interlocked.Increment(ref entityCounter) - 1).ToString(CultureInfo.InvariantCulture);
                 ((FenceEntity)_entity).Texture = _state.Texture;
                 ((FenceEntity)_entity).Color = color;
 

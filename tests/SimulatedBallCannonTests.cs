@@ -104,7 +104,7 @@ public class SimulatedBallCannonTests
     }
 
     [Fact]
-    public void Start_WithoutConfig_SavesDefaults_Waits_ThenAdoptsTheNamedEntity()
+    public void Start_WithoutConfig_SavesDefaults_Waits_ThenAdoptsTheNamedEntity_FaultsOnceItIsDeleted()
     {
         string name = "MyCannon" + Guid.NewGuid().ToString("N"), manifest = Adopting(name);
         var before = SimAssist.Now();
@@ -120,6 +120,15 @@ public class SimulatedBallCannonTests
         Assert.True(fire.Wait(5000) && fire.Result.StartsWith("<"));
         Vector3 at = SimAssist.New(before, "CannonBall:").State.Pose.Position;
         Assert.Equal(new[] { 5f, 7f }, new[] { at.X, at.Z });
+
+        SimulationEngine.GlobalInstancePort.Post(new DeleteSimulationEntity(mine));
+        Assert.True(Sim.Within(() => !SimulationEngine.Entities.Contains(mine)), "not deleted");
+        Thread.Sleep(300);
+        foreach (string op in new[] { S + "Fire", Set("ElevationAngle", "1"), Set("RotationAngle", "1"), Set("FirePower", "1") })
+        {
+            var reply = Tasks.Task.Run(() => host.Run(op));
+            Assert.True(reply.Wait(3000) && reply.Result.StartsWith("Fault:"), op);
+        }
     }
 
     [Fact]

@@ -211,8 +211,8 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
         /// <param name="del"></param>
         void DeleteEntityNotificationHandler(DeleteSimulationEntity del)
         {
-            // After the entity is deleted, Fire and the setters find _entity null and do nothing
-            // to the scene.
+            // After the entity is deleted, Fire and the setters find _entity null and reply with
+            // a fault.
             _entity = null;
         }
 
@@ -237,14 +237,15 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
         [ServiceHandler(Behavior = ServiceHandlerBehavior.Exclusive)]
         public virtual IEnumerator<ITask> FireHandler(Fire update)
         {
-            // With no entity, no response is posted, so a caller waiting on this Fire request gets
-            // no reply from this handler.
+            // With no entity, the reply is a fault.
             if (_entity != null)
             {
                 BallCannonEntity entity = (BallCannonEntity)_entity;
                 entity.Fire();
                 update.ResponsePort.Post(DefaultUpdateResponseType.Instance);
             }
+            else
+                update.ResponsePort.Post(NoEntityFault());
             yield break;
         }
 
@@ -261,19 +262,22 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
 				if (_entity != null)
 				{
 					BallCannonEntity entity = (BallCannonEntity)_entity;
-					// State is written before the entity call, so if SetElevationAngle throws, the
-					// saved elevation still holds the new value.
-					_state.ElevationAngle = update.Body.ElevationAngle;
+					// State is written after the entity call, so if SetElevationAngle throws, the
+					// saved elevation keeps its old value.
 					entity.SetElevationAngle(update.Body.ElevationAngle);
+					_state.ElevationAngle = update.Body.ElevationAngle;
 					update.ResponsePort.Post(DefaultUpdateResponseType.Instance);
 				}
+				else
+					update.ResponsePort.Post(NoEntityFault());
 			}
-			catch
+			catch (Exception e)
 			{
+				update.ResponsePort.Post(W3C.Soap.Fault.FromException(e));
 			}
 
             // The state is saved even when _entity is null or the update threw; in those cases the
-            // saved values are unchanged because _state is only written after the null check.
+            // saved values are unchanged because _state is only written after the entity call.
             yield return Arbiter.Choice(SaveState(_state),
                 delegate(DefaultReplaceResponseType success)
                 {
@@ -300,15 +304,18 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
 				if (_entity != null)
 				{
 					BallCannonEntity entity = (BallCannonEntity)_entity;
-					// State is written before the entity call, so a throwing SetRotationAngle
-					// still leaves the new rotation in the saved state.
-					_state.RotationAngle = update.Body.RotationAngle;
+					// State is written after the entity call, so a throwing SetRotationAngle
+					// leaves the old rotation in the saved state.
 					entity.SetRotationAngle(update.Body.RotationAngle);
+					_state.RotationAngle = update.Body.RotationAngle;
 					update.ResponsePort.Post(DefaultUpdateResponseType.Instance);
 				}
+				else
+					update.ResponsePort.Post(NoEntityFault());
 			}
-			catch
+			catch (Exception e)
 			{
+				update.ResponsePort.Post(W3C.Soap.Fault.FromException(e));
 			}
 
             yield return Arbiter.Choice(SaveState(_state),
@@ -338,14 +345,17 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
 				{
 					BallCannonEntity entity = (BallCannonEntity)_entity;
 					// Fire power is kept in state and entity alike so the next start restores it
-					// through entity.FirePower.
-					_state.FirePower = update.Body.FirePower;
+					// through entity.FirePower; the state takes it once the entity has.
 					entity.FirePower = update.Body.FirePower;
+					_state.FirePower = update.Body.FirePower;
 					update.ResponsePort.Post(DefaultUpdateResponseType.Instance);
 				}
+				else
+					update.ResponsePort.Post(NoEntityFault());
 			}
-			catch
+			catch (Exception e)
 			{
+				update.ResponsePort.Post(W3C.Soap.Fault.FromException(e));
 			}
 
             yield return Arbiter.Choice(SaveState(_state),
@@ -359,6 +369,14 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
             );
 
             yield break;
+        }
+
+        /// <summary>
+        /// The reply to Fire and the setters while no cannon entity is attached.
+        /// </summary>
+        static W3C.Soap.Fault NoEntityFault()
+        {
+            return W3C.Soap.Fault.FromException(new InvalidOperationException("No ball cannon entity"));
         }
     }
 }

@@ -58,6 +58,8 @@ namespace DRAVEVIO.Robotics.RobAPI.Interop.RobInfoStreamLib
     public interface IRobSubscribe
     {
         void Subscribe(ref RobInParams rip, ref RobEventParams eventParams, out uint cookie);
+
+        void Unsubscribe(ref RobInParams rip, uint cookie);
     }
 
     public interface RobInfoStreamHelper
@@ -75,8 +77,9 @@ namespace DRAVEVIO.Robotics.RobAPI.Interop.RobInfoStreamLib
     {
         private VirtualSystem _system;
         private uint _lastId;
+        private uint _lastCookie;
         private SortedDictionary<uint, Definition> _definitions = new SortedDictionary<uint, Definition>();
-        private List<_IRobObjectEvents> _sinks = new List<_IRobObjectEvents>();
+        private SortedDictionary<uint, _IRobObjectEvents> _sinks = new SortedDictionary<uint, _IRobObjectEvents>();
         private Timer _timer;
         private readonly object _lock = new object();
 
@@ -135,8 +138,21 @@ namespace DRAVEVIO.Robotics.RobAPI.Interop.RobInfoStreamLib
                 throw new COMException("The sink has no event interface", Systems.E_NOINTERFACE);
             lock (_lock)
             {
-                _sinks.Add(sink);
-                cookie = (uint)_sinks.Count;
+                cookie = ++_lastCookie;
+                _sinks.Add(cookie, sink);
+            }
+        }
+
+        /// <summary>
+        /// Removes the sink that the cookie names; an unknown cookie throws.
+        /// </summary>
+        public void Unsubscribe(ref RobInParams rip, uint cookie)
+        {
+            CheckBound();
+            lock (_lock)
+            {
+                if (!_sinks.Remove(cookie))
+                    throw new COMException("No subscription " + cookie, Systems.E_FAIL);
             }
         }
 
@@ -182,7 +198,7 @@ namespace DRAVEVIO.Robotics.RobAPI.Interop.RobInfoStreamLib
                     text.AppendFormat(CultureInfo.InvariantCulture, "[{0} {1} {2}]",
                         pair.Value.Unit, pair.Key, angles[pair.Value.Axis]);
                 }
-                sinks = _sinks.ToArray();
+                sinks = new List<_IRobObjectEvents>(_sinks.Values).ToArray();
             }
             text.Append('\0');
 

@@ -180,7 +180,9 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
                             }
                         }
                         // return results
-                        if (_onChange != null && !fbreak) _onChange(this, _jd);
+                        // Read once, so a handler removed meanwhile cannot leave a null to call.
+                        JointValuesChangedEventHandler onChange = _onChange;
+                        if (onChange != null && !fbreak) onChange(this, _jd);
                     }
                 }
             }

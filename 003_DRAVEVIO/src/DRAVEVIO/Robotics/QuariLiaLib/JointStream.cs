@@ -76,8 +76,9 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
         public void Disconnect()
         {
             // UnsubscribeInfoStream uses factory and _subscription, so it runs before factory is
-            // cleared.
-            UnsubscribeInfoStream();
+            // cleared, and only once both are set: before Init or a second time it is skipped.
+            if (factory != null && _subscription != null)
+                UnsubscribeInfoStream();
             if (factory != null) {
                 // Only this instance's reference is cleared; the shared factory stays cached in
                 // RobHelperFactory.

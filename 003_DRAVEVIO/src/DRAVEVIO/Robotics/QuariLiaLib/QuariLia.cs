@@ -107,7 +107,7 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
             m_rip.reserved = 0;
             m_rip.riid = IntPtr.Zero;
 
-            // A failed Init is only traced; the steps below still run on the uninitialized stream.
+            // A failed Init is traced and rethrown, so no step runs on an uninitialized stream.
             try
             {
                 //Set InfoStream to default values (mechanical unit) for Robot Controller.
@@ -117,6 +117,7 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
             {
                 Trace.WriteLine("JointStream message: " + err.Message);
                 Trace.WriteLine("Failed to initialize JointStream.");
+                throw;
             }
 
             // Stop before defining signals; the finally block below restarts the stream once the
@@ -140,8 +141,8 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
                 if (mechanicalUnit.StartsWith("ROB_",
                     StringComparison.CurrentCultureIgnoreCase))
                 {
-                    // If one axis fails, the later axes keep index -1 and are skipped when
-                    // undefining.
+                    // If one axis fails, Init throws; the later axes keep index -1 and are
+                    // skipped when undefining.
                     try
                     {
                         //Define the signal.
@@ -159,6 +160,7 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
                     {
                         Trace.WriteLine("JointStream message: " + err.Message);
                         Trace.WriteLine("Failed to initialize JointStream axis 1-6 for " + mechanicalUnit + ".");
+                        throw;
                     }
                 }
                 else
@@ -203,8 +205,8 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
                 //Initialize the requested position values for RobSubscribeMulti.
                 index.CopyTo(m_InfoStreamCallback.requestedPositions, 0);
 
-                // A failed subscribe is only traced; the cookie stays unset, and Disconnect then
-                // skips its stop and undefine block.
+                // A failed subscribe is traced and rethrown once the stream is started again; the
+                // cookie stays unset, and Disconnect then only stops it and undefines the axes.
                 try
                 {
                     //"outSubscrubeMulti": Used to unsubscribe to stream later.
@@ -214,6 +216,7 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
                 catch (COMException err)
                 {
                     Trace.WriteLine("JointStream subscription message: " + err.Message);
+                    throw;
                 }
                 finally
                 {
@@ -298,47 +301,66 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
             // time.
             lock (m_disconnectLock)
             {
-                // A cookie of 0 means Subscribe never succeeded; then only the pinned handles are
-                // freed.
-                if (m_InfoStreamCallback.cookie > 0 &&
-                    m_JointStream != null)
+                // A COM error, such as from a lost connection, is traced; the pinned handles are
+                // freed in any case, and a Disconnect on the finalizer thread does not throw.
+                try
                 {
-                    //Stop the InfoStream.
-                    m_JointStream.Stop(ref m_rip);
-
-                    // Undefining stops at the first failing axis, and the later axes stay defined.
-                    try
+                    // With neither a cookie nor a defined axis, Subscribe and DefineMoc never
+                    // succeeded; then only the pinned handles are freed.
+                    if ((m_InfoStreamCallback.cookie > 0 || index[0] != -1) &&
+                        m_JointStream != null)
                     {
-                        //Undefine signal.
-                        for (int i = 0; i < 6; i++)
+                        //Stop the InfoStream.
+                        m_JointStream.Stop(ref m_rip);
+
+                        // Undefining stops at the first failing axis, and the later axes stay
+                        // defined.
+                        try
                         {
-                            int pStreamID = index[i];
-                            if (pStreamID != -1)
-                                m_JointStream.Undefine(ref m_rip, (uint)pStreamID);
+                            // Cancels the subscription with its cookie, so the sink is called no
+                            // more.
+                            if (m_InfoStreamCallback.cookie > 0)
+                                m_IRobSubscribe.Unsubscribe(ref m_rip, m_InfoStreamCallback.cookie);
+
+                            //Undefine signal.
+                            for (int i = 0; i < 6; i++)
+                            {
+                                int pStreamID = index[i];
+                                if (pStreamID != -1)
+                                    m_JointStream.Undefine(ref m_rip, (uint)pStreamID);
+                            }
                         }
-                    }
-                    catch (COMException err)
-                    {
-                        Trace.WriteLine("JointStream message: " + err.Message);
-                        Trace.WriteLine("Failed to undefine.");
-                    }
-                    finally
-                    {
-                        // Restarts the stream even when undefining failed, undoing the Stop above.
-                        m_JointStream.Start(ref m_rip);//Start evaluation of the (notification) task.
-                    }
+                        catch (COMException err)
+                        {
+                            Trace.WriteLine("JointStream message: " + err.Message);
+                            Trace.WriteLine("Failed to undefine.");
+                        }
+                        finally
+                        {
+                            // Restarts the stream even when undefining failed, undoing the Stop
+                            // above.
+                            m_JointStream.Start(ref m_rip);//Start evaluation of the (notification) task.
+                        }
 
-                    // Nulling the stream makes a second Disconnect, such as the one from the
-                    // finalizer, skip this block.
-                    m_IRobSubscribe = null;
-                    m_JointStream = null;
+                        // Nulling the stream makes a second Disconnect, such as the one from the
+                        // finalizer, skip this block.
+                        m_IRobSubscribe = null;
+                        m_JointStream = null;
+                    }
                 }
-
-                // free up pinned signals from controller
-                foreach (GCHandle gcHandle in handles)
-                    gcHandle.Free();
-                // Cleared so that a repeated Disconnect does not free the same handle twice.
-                handles.Clear();
+                catch (COMException err)
+                {
+                    Trace.WriteLine("JointStream message: " + err.Message);
+                    Trace.WriteLine("Failed to stop JointStream.");
+                }
+                finally
+                {
+                    // free up pinned signals from controller
+                    foreach (GCHandle gcHandle in handles)
+                        gcHandle.Free();
+                    // Cleared so that a repeated Disconnect does not free the same handle twice.
+                    handles.Clear();
+                }
             }
         }
     }

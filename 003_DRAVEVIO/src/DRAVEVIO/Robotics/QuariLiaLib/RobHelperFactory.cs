@@ -35,8 +35,9 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
         {
             if (lastControllerGuid != controllerGuid)
             {
-                lastControllerGuid = controllerGuid;
+                // The id is kept only once its factory is built, so a failed build is tried again.
                 theInstance = new RobHelperFactory(controllerGuid);
+                lastControllerGuid = controllerGuid;
                 return theInstance;
             }
             else
@@ -81,9 +82,8 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
                     }
                 default: 
                     {   
-                        // Unknown helper types fall through here; Guid parsing of "0" throws
-                        // FormatException.
-                        return new Guid("0");
+                        // Unknown helper types get the empty Guid, which names no helper.
+                        return Guid.Empty;
                     }
             }
         }

@@ -82,9 +82,10 @@ namespace ControllerTest
         /// Runs the whole test in order and replies with the collected state only at the end. Each
         /// yielded Choice must finish before the next step starts, and later steps rely on earlier
         /// ones. GetState fills _controllerState, which LoadProgram needs. ListRapidData fills
-        /// _state.InScope, which GetRapidData and SubscribeRapidData index.
+        /// _state.InScope, which GetRapidData and SubscribeRapidData index. Exclusive, so a second
+        /// Get starts only once this one has replied and the two never share that state.
         /// </summary>
-        [ServiceHandler(ServiceHandlerBehavior.Concurrent)]
+        [ServiceHandler(ServiceHandlerBehavior.Exclusive)]
         public virtual IEnumerator<ITask> GetHandler(Get get)
         {
             yield return this.GetState();

@@ -588,13 +588,15 @@ namespace Microsoft.Robotics.Simulation.Engine
                                                             _visibleMeshPose.Orientation)) *
                                                             xna.Matrix.CreateTranslation(TypeConversion.ToXNA(_visibleMeshPose.Position));
 
-            // Assumes PhysicsPrimitives[0] exists, which holds only if one of the physics
-            // factories succeeded.
-            xna.Matrix local2 = xna.Matrix.CreateFromQuaternion(
-                TypeConversion.ToXNA(
-                    this.State.PhysicsPrimitives[0].State.LocalPose.Orientation)) *
-                xna.Matrix.CreateTranslation(TypeConversion.ToXNA(
-                    this.State.PhysicsPrimitives[0].State.LocalPose.Position));
+            // The local pose of PhysicsPrimitives[0] applies only if one of the physics factories
+            // succeeded; with no primitive the mesh is drawn without that offset.
+            xna.Matrix local2 = xna.Matrix.Identity;
+            if (this.State.PhysicsPrimitives.Count > 0)
+                local2 = xna.Matrix.CreateFromQuaternion(
+                    TypeConversion.ToXNA(
+                        this.State.PhysicsPrimitives[0].State.LocalPose.Orientation)) *
+                    xna.Matrix.CreateTranslation(TypeConversion.ToXNA(
+                        this.State.PhysicsPrimitives[0].State.LocalPose.Position));
 
             xna.Matrix global = xna.Matrix.CreateFromQuaternion(TypeConversion.ToXNA(
                                                             this.State.Pose.Orientation)) *

@@ -11,7 +11,7 @@ namespace Robotics.Tests
     /// <summary>The ACPM controller service, /tallador, as the host starts it.</summary>
     public class ControllerServiceTests
     {
-        private const string Manifest = "002_DRAVEVIORoboticsACPM/Controller.manifest.xml";
+        private const string Manifest = "ACPM/Controller.manifest.xml";
         private const string LoadProgram = "/tallador LoadRapid <RapidNameRef><Name>MainProgram.pgf</Name></RapidNameRef>";
         private const string Counter = "<Module>MainModule</Module><Name>Counter</Name>";
         private const string GetCounter = "/tallador GetRapidData <RapidDataNameRef>" + Counter + "</RapidDataNameRef>";

@@ -9,7 +9,7 @@ namespace Robotics.Tests
     /// <summary>The controller test service, /talladortest, as the host starts it.</summary>
     public class ControllerTestServiceTests
     {
-        private const string Manifest = "001_ControllerTest/ControllerTest.manifest.xml";
+        private const string Manifest = "ControllerTest/ControllerTest.manifest.xml";
 
         [Fact]
         public void Get_RunsTheWholeTestAgainstSystemV140()

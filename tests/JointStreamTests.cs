@@ -11,7 +11,7 @@ namespace Robotics.Tests
     /// <summary>The joint stream service, /quarilia, as the host starts it.</summary>
     public class JointStreamTests
     {
-        private const string Manifest = "003_DRAVEVIO/QuariLia.manifest.xml";
+        private const string Manifest = "QuariLia/QuariLia.manifest.xml";
 
         private static string ConnectTo(HostSession host, string system)
         {

@@ -20,7 +20,7 @@ public class SimulatedArmTests
     static string Setup(Action<XElement> edit = null, string manifest = null)
     {
         Systems.Make("SystemV140");
-        return SimAssist.Setup("004_MicrosoftRobotics/SimulatedABB6Arm", edit, manifest);
+        return SimAssist.Setup("SimulatedABB6Arm/SimulatedABB6Arm", edit, manifest);
     }
 
     // Whether joint n (link n-1 to n) drives its angle about link n's RotAxis, literally.

@@ -55,7 +55,7 @@ public class SimulatedBallCannonTests
 {
     const string S = "/SimulatedBallCannon ";
 
-    static string Setup(Action<XElement> edit = null, string manifest = null) => SimAssist.Setup("005_MicrosoftRobotics/SimulatedBallCannon", edit, manifest);
+    static string Setup(Action<XElement> edit = null, string manifest = null) => SimAssist.Setup("SimulatedBallCannon/SimulatedBallCannon", edit, manifest);
 
     // No config; the entity named in the partner list.
     static string Adopting(string entity) => Setup(null, "<Manifest><Service contract=\"http://schemas.dravevio.com/robotics/acpm/simulatedballcannon.html\">"

@@ -20,7 +20,7 @@ namespace Robotics.Tests
         /// <summary>The part's manifest and config, turned by 0.5 rad, copied to a new folder.</summary>
         private static string CopyPart()
         {
-            string from = Path.Combine(HostSession.Root, "007_MicrosoftRobotics");
+            string from = Path.Combine(HostSession.Root, "SimulatedFence");
             string to = Path.GetDirectoryName(Sim.Manifest(Contract, null));
             File.Copy(Path.Combine(from, "SimulatedFence.manifest.xml"), Path.Combine(to, "SimulatedFence.manifest.xml"));
             File.WriteAllText(Path.Combine(to, "SimulatedFence.config.xml"),

@@ -254,12 +254,11 @@ namespace ControllerTest
         {
             // Builds a line such as "/MainModule/x = 5" from the module, name and value returned
             // by the controller.
-            string retval = string.Format(System.Globalization.CultureInfo.CurrentCulture,
+            _state.InScopeValue = string.Format(System.Globalization.CultureInfo.CurrentCulture,
                 "/{0}/{1} = {2}",
                 value.Module,
                 value.Name,
                 value.Value);
-            _state.InScopeValue = retval;
         }
         #endregion
 
@@ -377,10 +376,9 @@ namespace ControllerTest
         private Choice ResetProgramPointer()
         {
             _test = "Reset Program Pointer";
-            Proxy.ResetProgramPointerRequest reset = new Proxy.ResetProgramPointerRequest();
             Proxy.ResetProgramPointer request = new Proxy.ResetProgramPointer();
             // The request carries an empty body, since there are no options to set.
-            request.Body = reset;
+            request.Body = new Proxy.ResetProgramPointerRequest();
             _controller.Post(request);
             return Arbiter.Choice(request.ResponsePort,
                 UpdateTestSucceeded,
@@ -412,9 +410,9 @@ namespace ControllerTest
             _test = "StartStop";
             Proxy.StartStopRequest request = new Proxy.StartStopRequest();
             request.Start = start;
-            Proxy.StartStopRapidTask start_stop = new Proxy.StartStopRapidTask(request);
-            _controller.Post(start_stop);
-            return Arbiter.Choice(start_stop.ResponsePort,
+            Proxy.StartStopRapidTask startStop = new Proxy.StartStopRapidTask(request);
+            _controller.Post(startStop);
+            return Arbiter.Choice(startStop.ResponsePort,
                 UpdateTestSucceeded,
                 TestFailed);
         }

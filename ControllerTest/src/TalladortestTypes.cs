@@ -128,51 +128,48 @@ namespace ControllerTest
             // The parameterless overloads build a default request body and post it; the caller
             // reads the outcome from the returned port set, which yields either a response or a
             // SOAP fault.
-            LookupRequestType _dsspLookupRequestType0 = new LookupRequestType();
-            DsspDefaultLookup _dsspDefaultLookup1 = new DsspDefaultLookup(_dsspLookupRequestType0);
-            base.Post(_dsspDefaultLookup1);
-            return _dsspDefaultLookup1.ResponsePort;
+            DsspDefaultLookup lookup = new DsspDefaultLookup(new LookupRequestType());
+            base.Post(lookup);
+            return lookup.ResponsePort;
         }
         public virtual PortSet<LookupResponse, W3C.Soap.Fault> DsspDefaultLookup(LookupRequestType body)
         {
-            DsspDefaultLookup _dsspDefaultLookup1 = new DsspDefaultLookup();
+            DsspDefaultLookup lookup = new DsspDefaultLookup();
             // A null body is replaced with an empty request, so the posted message always carries
             // a body; the response arrives later on the returned port, not on return.
-            _dsspDefaultLookup1.Body = body ?? new LookupRequestType();
-            base.Post(_dsspDefaultLookup1);
-            return _dsspDefaultLookup1.ResponsePort;
+            lookup.Body = body ?? new LookupRequestType();
+            base.Post(lookup);
+            return lookup.ResponsePort;
         }
         // DSSP Drop
         public virtual PortSet<DefaultDropResponseType, W3C.Soap.Fault> DsspDefaultDrop()
         {
-            DropRequestType _dsspDefaultDropRequestType0 = new DropRequestType();
-            DsspDefaultDrop _dsspDefaultDrop1 = new DsspDefaultDrop(_dsspDefaultDropRequestType0);
-            base.Post(_dsspDefaultDrop1);
-            return _dsspDefaultDrop1.ResponsePort;
+            DsspDefaultDrop drop = new DsspDefaultDrop(new DropRequestType());
+            base.Post(drop);
+            return drop.ResponsePort;
         }
         public virtual PortSet<DefaultDropResponseType, W3C.Soap.Fault> DsspDefaultDrop(DropRequestType body)
         {
-            DsspDefaultDrop _dsspDefaultDrop1 = new DsspDefaultDrop();
+            DsspDefaultDrop drop = new DsspDefaultDrop();
             // Same null handling as the lookup overload: a missing body becomes an empty drop
             // request.
-            _dsspDefaultDrop1.Body = body ?? new DropRequestType();
-            base.Post(_dsspDefaultDrop1);
-            return _dsspDefaultDrop1.ResponsePort;
+            drop.Body = body ?? new DropRequestType();
+            base.Post(drop);
+            return drop.ResponsePort;
         }
         public virtual PortSet<TestState, W3C.Soap.Fault> Get()
         {
-            GetRequestType _dsspGetRequestType0 = new GetRequestType();
-            Get _dsspGet1 = new Get(_dsspGetRequestType0);
-            base.Post(_dsspGet1);
-            return _dsspGet1.ResponsePort;
+            Get get = new Get(new GetRequestType());
+            base.Post(get);
+            return get.ResponsePort;
         }
         public virtual PortSet<TestState, W3C.Soap.Fault> Get(GetRequestType body)
         {
-            Get _dsspGet1 = new Get();
+            Get get = new Get();
             // A null body becomes an empty get request before posting.
-            _dsspGet1.Body = body ?? new GetRequestType();
-            base.Post(_dsspGet1);
-            return _dsspGet1.ResponsePort;
+            get.Body = body ?? new GetRequestType();
+            base.Post(get);
+            return get.ResponsePort;
         }
     }
 

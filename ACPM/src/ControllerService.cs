@@ -157,7 +157,7 @@ namespace DRAVEVIO.Robotics.ACPM
         [ServiceHandler(ServiceHandlerBehavior.Exclusive)]
         public IEnumerator<ITask> ListRapidDataHandler(ListRapidData op)
         {
-            // This operation has a timeout wrappedaround it,
+            // This operation has a timeout wrapped around it,
             // thus we need to pass along the response port.
             this._rapid.ListRapidData(op.Body.Name, op.ResponsePort);
             yield break;
@@ -271,7 +271,7 @@ namespace DRAVEVIO.Robotics.ACPM
             // the first virtual controller found is used instead. "Unknown" is the name
             // GetDefaultState writes, so a failed lookup never becomes a search for a system
             // literally called "Unknown".
-            if (name == null || name.Length == 0 || name == "Unknown")
+            if (name == null || name.Length == 0 || name == ControllerState.Unknown)
             {
                 return LookupDriver(firstVirtual);
             }
@@ -362,12 +362,12 @@ namespace DRAVEVIO.Robotics.ACPM
             ControllerState state = new ControllerState();
             state.Connected = false;
             state.RapidTaskRunning = false;
-            state.Version = "0.0.0.0";
+            state.Version = ControllerState.UnknownVersion;
             state.Modules = state.Programs = ControllerState.EmptyStrings;
             state.LoadedModules = ControllerState.EmptyStrings;
             state.LoadedProgram = String.Empty;
             state.Path = String.Empty;
-            state.SystemName = "Unknown";
+            state.SystemName = ControllerState.Unknown;
             state.ActiveSubscriptions = ControllerState.EmptyStrings;
             return state;
         }
@@ -423,7 +423,7 @@ namespace DRAVEVIO.Robotics.ACPM
         private void StartScanner()
         {
             NetworkScannerSearchCriterias criteria = NetworkScannerSearchCriterias.Virtual;
-            ControllerInfo[] virts = this._scanner.GetControllers(criteria);
+            this._scanner.GetControllers(criteria);
         }
 
         internal InsertSubscription CreateSubscription(SubscribeRequestType request, QueryTypeBuilder builder)

@@ -16,9 +16,8 @@ namespace DRAVEVIO.Robotics.ACPM
 
 		public static MethodInfo GetImplementation(Delegate implement)
 		{
-			// This reads the delegate's Method property through reflection, which gives the method
-			// the delegate invokes.
-			MethodInfo method = implement.GetType().GetMethod("get_Method").Invoke(implement, null) as MethodInfo;
+			// The delegate's Method property gives the method the delegate invokes.
+			MethodInfo method = implement.Method;
 
 			Debug.Assert(null != method, "Reflection Failed", "Expected MethodInfo");
 

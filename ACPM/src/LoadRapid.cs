@@ -11,7 +11,6 @@ using Microsoft.Dss.Core.DsspHttp;
 using Microsoft.Dss.ServiceModel.Dssp;
 using W3C.Soap;
 using Fault = W3C.Soap.Fault;
-using SoapFault = W3C.Soap.Fault;
 
 namespace DRAVEVIO.Robotics.ACPM
 {

@@ -32,8 +32,6 @@ namespace DRAVEVIO.Robotics.ACPM
 
 			foreach (var value in or)
 				Append(value);
-
-			return;
 		}
 
 		/// <summary>
@@ -49,10 +47,7 @@ namespace DRAVEVIO.Robotics.ACPM
 				array[i] = CreateKey(_prefix, names[i]);
 			}
 
-			submgr.QueryType q = new submgr.QueryType(array);
-			_list.Add(q);
-
-			return;
+			_list.Add(new submgr.QueryType(array));
 		}
 
 		/// <summary>
@@ -84,8 +79,8 @@ namespace DRAVEVIO.Robotics.ACPM
 			where T : class
 		{
 			// Items that are not of type T reach convert as null.
-			foreach (object @item in source)
-				yield return convert(@item as T);
+			foreach (object item in source)
+				yield return convert(item as T);
 
 		}
 

@@ -144,8 +144,7 @@ namespace DRAVEVIO.Robotics.ACPM
         {
             using (Controller controller = GetController())
             {
-                DRAVEVIO.Robotics.Controllers.RapidDomain.Rapid r = controller.Rapid;
-                if (r.ExecutionStatus == ExecutionStatus.Running)
+                if (controller.Rapid.ExecutionStatus == ExecutionStatus.Running)
                     return true;
                 else
                     return false;
@@ -172,8 +171,7 @@ namespace DRAVEVIO.Robotics.ACPM
                 RapidData r = m.GetRapidData(@ref.Name);
                 if (r == null)
                     throw new ArgumentException("Data not found", @ref.Name);
-                RapidDataValue v = new RapidDataValue(@ref.Name, @ref.Module, r.StringValue);
-                port.Post(v);
+                port.Post(new RapidDataValue(@ref.Name, @ref.Module, r.StringValue));
             }
         }
 
@@ -372,7 +370,7 @@ namespace DRAVEVIO.Robotics.ACPM
                 if (data == null)
                     throw new ArgumentException("Data is missing.", @ref.Name);
                 // A null key means the reference is already subscribed, so it is skipped.
-                string key = IsSubscriptionActive(@ref);
+                string key = GetNewSubscriptionKey(@ref);
                 if (key != null)
                     Subscribe(key, @ref.Module, data);
             }
@@ -410,10 +408,9 @@ namespace DRAVEVIO.Robotics.ACPM
         }
 
         /// <summary>
-        /// Returns the key when the reference is not yet subscribed and null when it is; the name
-        /// reads the other way.
+        /// Returns the key when the reference is not yet subscribed and null when it is.
         /// </summary>
-        private string IsSubscriptionActive(RapidDataNameRef @ref)
+        private string GetNewSubscriptionKey(RapidDataNameRef @ref)
         {
             string key = CreateSubscriptionKey(@ref);
             return _active.ContainsKey(key) ? null : key;

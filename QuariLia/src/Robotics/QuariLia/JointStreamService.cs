@@ -149,7 +149,7 @@ namespace Robotics.QuariLia
                 new TeardownReceiverGroup
                 (
                     Arbiter.Receive<DsspDefaultDrop>(
-                        false, (PortSet<DsspDefaultLookup, DsspDefaultDrop, Get, Replace, Subscribe, Connect, JointValuesEvent>)_mainPort, DropHandler)),
+                        false, _mainPort, DropHandler)),
                     new ExclusiveReceiverGroup(),
                     new ConcurrentReceiverGroup()
                 )
@@ -205,7 +205,7 @@ namespace Robotics.QuariLia
         public virtual IEnumerator<ITask> GetHandler(Get get)
         {
             get.ResponsePort.Post(_state);
-            yield break;;
+            yield break;
         }
 
         [ServiceHandler(ServiceHandlerBehavior.Exclusive)]

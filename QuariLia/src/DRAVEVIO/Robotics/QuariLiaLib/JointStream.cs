@@ -32,10 +32,8 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
         /// Discovery method
         /// </summary>
         public static void Discover() {
-            NetworkScanner scanner;
-            scanner = new NetworkScanner();
-            NetworkScannerSearchCriterias type; 
-            type = NetworkScannerSearchCriterias.Virtual;
+            NetworkScanner scanner = new NetworkScanner();
+            NetworkScannerSearchCriterias type = NetworkScannerSearchCriterias.Virtual;
             System.Collections.IEnumerable controllers = scanner.GetControllers(type);
 
             System.Diagnostics.Debug.Assert(controllers != null, "Controller Not Found", "Is one virtual controller started?");
@@ -135,22 +133,21 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
            
             RobInfoStreamHelper helper;
             helper = (RobInfoStreamHelper)factory.CreateHelperInstance(helperType, url.ToString());
-            System.Guid stringguid = factory.GetTypeGuid(helperType);
+            System.Guid typeGuid = factory.GetTypeGuid(helperType);
             // The event name "OnChange" must match the method name on InfoStreamSubscription.
-            helper.AttachEvent(_subscription, "OnChange", ref stringguid, out _subscription.cookie);
+            helper.AttachEvent(_subscription, "OnChange", ref typeGuid, out _subscription.cookie);
             // number of positions are 6
             _positions = 6;
 
             // Fills requestedPositions before helper.Init, which receives that array as the stream
             // filter.
-            new_mechanicalUnit_position(mechanicalUnit);
+            SetRequestedPositions(mechanicalUnit);
 
-            url = new Uri("infoStreamService:ctrl");
             helper.Init(_subscription.requestedPositions, false);
             helper.Attach(url.ToString());
         }
 
-        private void new_mechanicalUnit_position(string mechanicalUnit)
+        private void SetRequestedPositions(string mechanicalUnit)
         {
             // The number after the last "_" sets the first requested position; "ROB_1" gives 1. A
             // name without a number throws FormatException.
@@ -192,8 +189,8 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
             helper = (RobInfoStreamHelper)factory.CreateHelperInstance(helperType, url.ToString());
             if (helper != null)
             {
-                System.Guid estringguid = factory.GetTypeGuid(helperType);
-                helper.DetachEvent(ref estringguid, _subscription.cookie);
+                System.Guid typeGuid = factory.GetTypeGuid(helperType);
+                helper.DetachEvent(ref typeGuid, _subscription.cookie);
             }
         }
 

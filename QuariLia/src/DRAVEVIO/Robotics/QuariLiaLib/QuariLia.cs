@@ -259,7 +259,6 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
             ((IRobClient)m_RobClient).RegisterClient(userName, passWord, "", out m_cid);
 
             //Initialize RobParams to default values for Robot Controller connection.
-            rip = new Controller.RobInParams();
             // Same defaults as the stream parameters in Init, but for the controller interop's own
             // RobInParams type.
             rip.callType = Controller.RobCallType.RobCallTypeSync;

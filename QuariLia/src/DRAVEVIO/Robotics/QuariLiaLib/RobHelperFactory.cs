@@ -18,7 +18,7 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
         {
             // The factory is addressed by "/" followed by the system id, as returned by
             // FindSystemID.
-            string strangeURL = "/" + controllerGuid;//the server instance associated with the IRC5 controller on which the RAPID program is running
+            string factoryUrl = "/" + controllerGuid;//the server instance associated with the IRC5 controller on which the RAPID program is running
 
             // Synchronous calls with a 10000 ms timeout.
             mHfRip.callType = RobCallType.RobCallType_SYNC;
@@ -28,7 +28,7 @@ namespace DRAVEVIO.Robotics.QuariLiaLib
 
             //create a RobHelperFactory instance.
             mHelperFactory = new RobHelperFactoryClass();
-            mHelperFactory.Init(ref mHfRip, strangeURL);
+            mHelperFactory.Init(ref mHfRip, factoryUrl);
         }
 
         public static RobHelperFactory GetRobHelperFactoryInstance(string controllerGuid)

@@ -5,14 +5,11 @@ using System.IO;
 using System.Globalization;
 using System.ComponentModel;
 
-using xnaDisplay = Microsoft.Xna.Framework.Graphics;
 using Microsoft.Xna.Framework.Graphics;
 
 using Microsoft.Dss.Core.Attributes;
 
 using Microsoft.Ccr.Core;
-using Simengine = Microsoft.Robotics.Simulation.Engine;
-using submgr = Microsoft.Dss.Services.SubscriptionManager;
 using xna = Microsoft.Xna.Framework;
 using W3C.Soap;
 
@@ -308,9 +305,7 @@ namespace Microsoft.Robotics.Simulation.Engine
             // pulled into line by the joints once the simulation starts.
             for (int i = 0; i < _jointCount - 1; i++)
             {
-                CapsuleShapeProperties linkProps = null;
-
-                linkProps = new CapsuleShapeProperties(
+                CapsuleShapeProperties linkProps = new CapsuleShapeProperties(
                     _linkMass,
                     new Pose(new Vector3(0, 0, 0)),
                      _linkThickness,
@@ -488,12 +483,10 @@ namespace Microsoft.Robotics.Simulation.Engine
         /// </summary>
         private static string FormatSimpleMesh(string normal)
         {
-            string simple = string.Format(CultureInfo.InvariantCulture,
+            return string.Format(CultureInfo.InvariantCulture,
                 "{0}_simple{1}", 
                 Path.GetFileNameWithoutExtension(normal),
                 Path.GetExtension(normal));
-
-            return simple;
         }
 
         /// <summary>

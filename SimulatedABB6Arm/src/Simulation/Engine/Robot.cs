@@ -4,9 +4,6 @@ using Microsoft.Ccr.Core;
 
 using Microsoft.Dss.Core.Attributes;
 
-using xna = Microsoft.Xna.Framework;
-using xnaDisplay = Microsoft.Xna.Framework.Graphics;
-
 using Microsoft.Robotics.Simulation;
 using Microsoft.Robotics.Simulation.Engine;
 using Microsoft.Robotics.Simulation.Physics;

@@ -217,7 +217,7 @@ namespace Microsoft.Robotics.Services.Simulation.CyreRo
             // The cast throws if an entity of another type matches the subscription, so only
             // ABB6ArmEntity instances are expected through this port.
             _entity = (ABB6ArmEntity)ins.Body;
-            _entity.ServiceContract = "http://schemas.abb.com/robotics/acpm/simulatedabb6arm.html";
+            _entity.ServiceContract = Contract.Identifier;
         }
 
         void DeleteEntityNotificationHandler(DeleteSimulationEntity del)

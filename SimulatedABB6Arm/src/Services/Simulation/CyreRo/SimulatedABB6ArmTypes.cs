@@ -1,5 +1,3 @@
-using soap = W3C.Soap;
-
 using System;
 using System.ComponentModel;
 
@@ -8,19 +6,7 @@ using W3C.Soap;
 using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core.Attributes;
 
-using xml = System.Xml;
-using dss = Microsoft.Dss.Core;
 using dssp = Microsoft.Dss.ServiceModel.Dssp;
-using dspd = Microsoft.Dss.Core.DsspHttp;
-using ds = Microsoft.Dss.Core;
-using dssattrib = Microsoft.Dss.Core.Attributes;
-using dssphttp = Microsoft.Dss.Core.DsspHttp;
-
-using submgr = Microsoft.Dss.Services.SubscriptionManager;
-using dssp2 = Microsoft.Dss.ServiceModel.Dssp;
-using sim = Microsoft.Robotics.Services.Simulation;
-using ae = Microsoft.Robotics.Simulation.Engine;
-
 
 namespace Microsoft.Robotics.Services.Simulation.CyreRo
 {

@@ -2,7 +2,6 @@ namespace Microsoft.Robotics.Services.Simulation.BallCannon
 {
 	using System;
     using System.ComponentModel;
-    using System.Security.Cryptography.X509Certificates;
     using System.Xml.Serialization;
     using Microsoft.Ccr.Core;
     using Microsoft.Dss.Core;

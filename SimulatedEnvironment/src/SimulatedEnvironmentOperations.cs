@@ -1,7 +1,6 @@
 using Microsoft.Dss.Core.Attributes;
 using Microsoft.Dss.ServiceModel.Dssp;
 using W3CSoap = W3C.Soap;
-using system = System;
 
 namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
 {

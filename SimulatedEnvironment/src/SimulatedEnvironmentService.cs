@@ -16,7 +16,6 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
 using W3C.Soap;
-using xml = System.Xml;
 
 namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
 {
@@ -60,9 +59,6 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
         /// </summary>
         protected override void Start()
         {
-            //Simulation Engine
-            SimulationEnginePort global = SimulationEngine.GlobalInstancePort;
-
             // No configuration file was loaded. Saving the new empty state creates the file, and
             // its zero and empty values then select the defaults below.
             if (_state == null)
@@ -334,7 +330,7 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
             else
             {
                 // Delete entity and add new with texture
-                deleteEntity = new DeleteSimulationEntity((VisualEntity)removeEntity);
+                deleteEntity = new DeleteSimulationEntity(removeEntity);
                 global.Post(deleteEntity);
 
                 // Runs only after the engine confirms the delete. Removing and re-adding here
@@ -384,16 +380,16 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
             if (removeEntity == null)
             {
                 // Texture
-                SkyEntity soilEntity = new SkyEntity(visualTexture, lightingTexture);
-                soilEntity.State.Name = entityName;
+                SkyEntity skyEntity = new SkyEntity(visualTexture, lightingTexture);
+                skyEntity.State.Name = entityName;
 
-                this._state.Entities.Add(soilEntity);
-                global.Insert(soilEntity);
+                this._state.Entities.Add(skyEntity);
+                global.Insert(skyEntity);
             }
             else
             {
                 // Delete entity and add new with texture
-                deleteEntity = new DeleteSimulationEntity((VisualEntity)removeEntity);
+                deleteEntity = new DeleteSimulationEntity(removeEntity);
                 global.Post(deleteEntity);
 
                 handleSuccessfulDelete = delegate(DefaultDeleteResponseType d)
@@ -402,10 +398,10 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
                     this._state.Entities.Remove(removeEntity);
 
                     // Texture
-                    SkyEntity soilEntity = new SkyEntity(visualTexture, lightingTexture);
-                    soilEntity.State.Name = entityName;
-                    this._state.Entities.Add(soilEntity);
-                    global.Insert(soilEntity);
+                    SkyEntity skyEntity = new SkyEntity(visualTexture, lightingTexture);
+                    skyEntity.State.Name = entityName;
+                    this._state.Entities.Add(skyEntity);
+                    global.Insert(skyEntity);
                 };
 
                 HandleFailureDelete = delegate(Fault e)
@@ -464,7 +460,7 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
             else
             {
                 // Delete entity and add new with texture
-                deleteEntity = new DeleteSimulationEntity((VisualEntity)removeEntity);
+                deleteEntity = new DeleteSimulationEntity(removeEntity);
                 global.Post(deleteEntity);
 
                 // Rebuilds the sun from the captured direction and position only after the engine

@@ -7,7 +7,7 @@ using Microsoft.Ccr.Core;
 using Microsoft.Dss.Core.Attributes;
 using Microsoft.Dss.ServiceModel.Dssp;
 using W3C.Soap;
-using ISimulationEngine = Microsoft.Robotics.Simulation.Engine;
+using engine = Microsoft.Robotics.Simulation.Engine;
 
 namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
 {
@@ -77,7 +77,7 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
         /// Entities has no setter and no DataMember attribute, so it is not part of the serialized
         /// state; a Get or Replace never carries the entity list.
         /// </summary>
-        List<ISimulationEngine.VisualEntity> _entities = new List<ISimulationEngine.VisualEntity>();
+        List<engine.VisualEntity> _entities = new List<engine.VisualEntity>();
         Coordinate _cameraLookAtPoint = new Coordinate();
         Coordinate _cameraPosition = new Coordinate();
         Coordinate _sunDirection = new Coordinate();
@@ -90,7 +90,7 @@ namespace Microsoft.Robotics.Services.Simulation.SimulatedEnvironment
         string _skyVisualTexture = "sky.dds";
         string _skyLightingTexture = "sky_diff.dds";
 
-        public List<ISimulationEngine.VisualEntity> Entities
+        public List<engine.VisualEntity> Entities
         {
             get { return _entities; }
         }

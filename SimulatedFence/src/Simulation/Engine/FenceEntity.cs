@@ -3,7 +3,6 @@ using Microsoft.Dss.Core.Attributes;
 using Microsoft.Robotics.PhysicalModel;
 using Microsoft.Robotics.Simulation;
 using Microsoft.Robotics.Simulation.Physics;
-using MSD = Microsoft.Dss.Core.DsspHttp;
 using Microsoft.Xna.Framework.Graphics;
 using System;
 using System.ComponentModel;
@@ -58,17 +57,17 @@ namespace Microsoft.Robotics.Simulation.Engine
 
         void CreateFenceEntity()
         {
-            BoxShapeProperties _boxShape = new BoxShapeProperties(
+            BoxShapeProperties boxShape = new BoxShapeProperties(
                 _mass, 
                 new Pose(new Vector3(0.0f, 0.0f, 0.0f)), 
                 new Vector3(_width, _height, _depth));
         
-            _boxShape.Material = new MaterialProperties("matBase", 0.5f, 0.4f, 1.0f);
+            boxShape.Material = new MaterialProperties("matBase", 0.5f, 0.4f, 1.0f);
             // Fields are initialized before the constructor body runs, so this picks up the
             // default colour unless Color is set later.
-            _boxShape.DiffuseColor = Color;
-            _boxShape.EnableContactNotifications = true;
-            this.BoxShape = new BoxShape(_boxShape);
+            boxShape.DiffuseColor = Color;
+            boxShape.EnableContactNotifications = true;
+            this.BoxShape = new BoxShape(boxShape);
             this.State.Pose = _worldPose;
             // The box shape is centred on its pose, so it is raised by half its height to put its
             // bottom on the given position. For example, a height of 0.3 lifts it by 0.15.
@@ -203,7 +202,7 @@ namespace Microsoft.Robotics.Simulation.Engine
         float _width = 1.0f;
         float _depth = 0.4f;
         float _mass = 1000f;
-        Vector4 _color = new Vector4((float)0.37, (float)0.24, (float)0.51, (float)1.0);
-        string _texture = @"";
+        Vector4 _color = new Vector4(0.37f, 0.24f, 0.51f, 1.0f);
+        string _texture = "";
     }
 }

@@ -18,8 +18,6 @@ using simenv = Microsoft.Robotics.Services.Simulation.SimulatedEnvironment;
 
 using W3C.Soap;
 
-// Type alias for dss engine entity create in the fence class
-
 /// <summary>
 /// Simulated Fence service
 /// </summary>

@@ -93,7 +93,7 @@ namespace Microsoft.Robotics.Simulation.Engine
 		
 		public float FirePower { get { return _fire_power; } set { _fire_power = value; } }
 		
-		private float _ball_radius = 0.2f;
+		private float _ball_radius = DefaultBallRadius;
 		private float _ball_diameter = 0.4f;
 
 		private Vector4 _ball_color = new Vector4();
